@@ -1,5 +1,6 @@
 namespace MelsaNex.UiKit;
 
+using System;
 using MelsaNex.UiKit.Custom;
 
 /// <summary>The <c>scope.Custom.*</c> surface: framed UI originated by this kit.</summary>

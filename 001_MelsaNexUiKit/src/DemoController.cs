@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using DiceKingdoms.Game;
+using DiceKingdoms.Interface;
+using Il2CppInterop.Runtime;
 using MelsaNex.UiKit.Custom;
 using MelsaNex.UiKit.Native;
 using UnityEngine;
@@ -552,6 +554,41 @@ internal sealed class DemoController
         // refreshes it.
         _scoreboard = scope.Native.Scoreboard.AddColumn("uikit.demo.score", "UiKit demo column");
         RefreshDemoScoreboard();
+
+        // The demo civilization uses a tech tree read from the game's own technologies.
+        var tree = FindDemoTree();
+        if (tree == null)
+        {
+            UiLog.Info("demo: no game tech tree is available, the Rules civilization demo is skipped");
+        }
+        else
+        {
+            // The tree is read once here, and the factory keeps returning that same instance.
+            scope.Native.Rules.AddCivilization("uikit.demo.civ", "UiKit civilization", () => tree);
+        }
+    }
+
+    private static TechTree? FindDemoTree()
+    {
+        try
+        {
+            var instances = Resources.FindObjectsOfTypeAll(Il2CppType.Of<Technologies>());
+            // Takes the first object that casts to Technologies. Its tree for Civilization.None
+            // stands in for the demo civilization's tree.
+            for (var i = 0; i < instances.Length; i++)
+            {
+                var technologies = instances[i]?.TryCast<Technologies>();
+                if (technologies != null)
+                {
+                    return technologies.TechTree(Civilization.None);
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            UiLog.OnceError("demo:tech-tree", "could not read a game tech tree: " + ex);
+        }
+        return null;
     }
 
     private void RefreshDemoScoreboard()

@@ -20,13 +20,13 @@ internal static class LayoutOnce
         _enabled = true;
     }
 
-    public static void Request(Action action)
+    public static bool Request(Action action)
     {
-        if (!_enabled || action == null) return;
+        if (!_enabled || action == null) return false;
         Pending.Add(action);
         // Further requests before the flush only join the queue; one render subscription serves
         // them all.
-        if (_scheduled) return;
+        if (_scheduled) return true;
 
         try
         {
@@ -38,11 +38,12 @@ internal static class LayoutOnce
             if (converted == null)
             {
                 Flush();
-                return;
+                return true;
             }
             _handler = converted;
             _scheduled = true;
             Canvas.willRenderCanvases += converted;
+            return true;
         }
         catch (Exception e)
         {
@@ -50,6 +51,7 @@ internal static class LayoutOnce
             _scheduled = false;
             UiLog.Once("layout:once", "could not schedule a layout callback: " + e.Message);
             Flush();
+            return true;
         }
     }
 

@@ -1,5 +1,6 @@
 namespace MelsaNex.UiKit;
 
+using System;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
 using Custom;

@@ -1,5 +1,7 @@
 namespace MelsaNex.UiKit;
 
+using System;
+using System.Collections.Generic;
 using BepInEx.Logging;
 using Custom;
 using Il2CppInterop.Runtime;
@@ -59,6 +61,7 @@ internal sealed class UiKitRuntime {
     LayoutEvents.CanvasChanged += OnCanvasChanged;
     NativeHooks.Install(this);
     NativeTooltip.Attach(this);
+    EscapeKey.Ensure(this);
     // If the scene subscription fails, the runtime still starts; it just receives no scene
     // callbacks.
     try {
@@ -362,6 +365,7 @@ internal sealed class UiKitRuntime {
     }
     UiGuard.Run("native.hooks", NativeHooks.Uninstall, "runtime");
     UiGuard.Run("native.tooltips", NativeTooltip.Detach, "runtime");
+    UiGuard.Run("runtime.escape", EscapeKey.Release, "runtime");
     UiGuard.Run("native.dispose", NativeUi.Dispose, "runtime");
     _readyCallbacks.Clear();
     // Take a snapshot and clear the list, because each scope's Dispose calls RemoveScope. Scopes

@@ -1,5 +1,7 @@
 namespace MelsaNex.UiKit;
 
+using System;
+using System.Collections.Generic;
 using Custom;
 using Native;
 

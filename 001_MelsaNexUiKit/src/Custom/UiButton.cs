@@ -62,7 +62,7 @@ public sealed class UiButton : UiElement
                 else if (sprite != null)
                 {
                     native = SkinPolicy.TryNative("button", () => NativeButton.CreateIcon(
-                        runtime.Templates, parent.Root, "DM IconButton", sprite, onClick));
+                        runtime.Templates, parent.Root, "DM IconButton", sprite, onClick, tooltip));
                 }
                 else
                 {

@@ -105,7 +105,7 @@ namespace MelsaNex.UiKit.Custom
         /// <summary>
         /// The width-only form of Weight; height values are left alone.
         /// </summary>
-        public static T WeightW<T>(this T element, float weight)
+        public static T WeightW<T>(this T element, float weight = 1f)
             where T : UiElement
         {
             LayoutElement layout = element?.Layout;

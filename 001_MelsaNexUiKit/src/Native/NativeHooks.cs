@@ -48,6 +48,8 @@ namespace MelsaNex.UiKit.Native
                 TryPatch(harmony, typeof(ScoreboardStartPatch), "scoreboard start");
                 TryPatch(harmony, typeof(ScoreboardPopulatePatch), "scoreboard populate");
                 TryPatch(harmony, typeof(ScoreboardEnablePatch), "scoreboard enable");
+                TryPatch(harmony, typeof(DialogOpenPatch), "dialog open");
+                TryPatch(harmony, typeof(DialogClosePatch), "dialog close");
                 UiLog.Info("native game hooks installed");
             }
             catch (Exception ex)
@@ -92,6 +94,20 @@ namespace MelsaNex.UiKit.Native
                 runtime.RequestReadyProbe();
             }
             catch (Exception ex) { UiLog.OnceError("game:started", "game UI start hook failed: " + ex); }
+        }
+
+        /// <summary>
+        /// Shared by Open and Close. The state comes from modal.Opened, not from which patch fired.
+        /// </summary>
+        internal static void DialogChanged(DKInterface.ConfirmModal modal)
+        {
+            try
+            {
+                UiKitRuntime runtime = _runtime;
+                if (runtime == null || modal == null) return;
+                runtime.Layers.SetDialogOpen(modal.Opened);
+            }
+            catch (Exception ex) { UiLog.OnceError("game:dialog", "dialog hook failed: " + ex.Message); }
         }
 
         internal static void RowStarted(DKInterface.ScoreboardRow row)
@@ -327,6 +343,20 @@ namespace MelsaNex.UiKit.Native
     {
         [HarmonyPostfix]
         public static void Postfix() { NativeHooks.GameUiStarted(); }
+    }
+
+    [HarmonyPatch(typeof(DKInterface.ConfirmModal), "Open")]
+    internal static class DialogOpenPatch
+    {
+        [HarmonyPostfix]
+        public static void Postfix(DKInterface.ConfirmModal __instance) { NativeHooks.DialogChanged(__instance); }
+    }
+
+    [HarmonyPatch(typeof(DKInterface.ConfirmModal), "Close")]
+    internal static class DialogClosePatch
+    {
+        [HarmonyPostfix]
+        public static void Postfix(DKInterface.ConfirmModal __instance) { NativeHooks.DialogChanged(__instance); }
     }
 
     [HarmonyPatch(typeof(ScoreboardRow), "Island", MethodType.Setter)]

@@ -575,7 +575,7 @@ internal sealed class NativeUiHost
             var state = handles[i].State;
             // The retry happens only while some handle may still need a target. This avoids
             // capturing the scene on every layout event.
-            if (state is NativeState.Created or NativeState.WaitingForTarget or NativeState.Attached)
+            if (state is NativeState.Created or NativeState.Pending or NativeState.WaitingForTarget or NativeState.Attached or NativeState.Detached)
             {
                 retry = true;
                 break;
@@ -589,7 +589,7 @@ internal sealed class NativeUiHost
         {
             var handle = handles[i];
             var state = handle.State;
-            if (state is NativeState.Created or NativeState.WaitingForTarget or NativeState.Attached)
+            if (state is NativeState.Created or NativeState.Pending or NativeState.WaitingForTarget or NativeState.Attached or NativeState.Detached)
             {
                 RefreshOne(handle, scene);
             }

@@ -256,7 +256,7 @@ namespace MelsaNex.UiKit.Native
 
         private void RefreshTextInternal()
         {
-            if (Kind != SettingsRowKind.Text && Kind != SettingsRowKind.Button)
+            if (Kind != SettingsRowKind.Text && Kind != SettingsRowKind.Button && Kind != SettingsRowKind.Info && Kind != SettingsRowKind.Stepper)
             {
                 return;
             }
@@ -317,7 +317,7 @@ namespace MelsaNex.UiKit.Native
 
         public SettingsRowHandle SetText(string text)
         {
-            if (Kind != SettingsRowKind.Text && Kind != SettingsRowKind.Button && Kind != SettingsRowKind.Buttons)
+            if (Kind != SettingsRowKind.Text && Kind != SettingsRowKind.Button && Kind != SettingsRowKind.Buttons && Kind != SettingsRowKind.Info)
             {
                 return this;
             }

@@ -212,6 +212,16 @@ public sealed partial class SettingsBlockHandle : NativeHandle
     internal bool IsPageAlive => _pageSet != null && _pageSet!.holder != null && _rowHost != null && _rowHost.IsAlive;
     internal bool IsOnPage(SettingSetInterface? set) => set != null && _pageSet != null
         && _pageSet.Pointer == set.Pointer;
+    /// <summary>
+    /// The rows stay as they are while the block is on this live page and no built row view has
+    /// been destroyed under it (a regenerated page); rows that never built are not retried here.
+    /// </summary>
+    private bool CanKeep(SettingSetInterface? set)
+    {
+        if (!IsPageAlive || !IsOnPage(set)) return false;
+        for (var i = 0; i < _rows.Count; i++) if (_rows[i].View != null && !_rows[i].View.IsAlive) return false;
+        return true;
+    }
     internal IReadOnlyList<SettingsRowHandle> Rows => _rows;
 
     public SettingsRowHandle AddHeader(string text)

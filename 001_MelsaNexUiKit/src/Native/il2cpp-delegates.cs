@@ -47,6 +47,10 @@ namespace MelsaNex.UiKit.Native {
       }
     }
 
+    /// <summary>Pins a managed delegate together with its converted form as one entry.</summary>
+    public static void Hold(UnityEngine.Object owner, object keep, object keepToo) =>
+      Hold(owner, new[] { keep, keepToo });
+
     /// <summary>Forget entries whose owner native went away (native destroyed).</summary>
     public static void Sweep() {
       // The owner == null check uses Unity's overloaded equality, which is true once the native
