@@ -83,6 +83,7 @@ internal sealed class DemoController
     public void Rebuild()
     {
         _requested = true;
+        _runtime.Templates.Invalidate();
         DestroyScope();
         Build();
     }

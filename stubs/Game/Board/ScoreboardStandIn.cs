@@ -16,7 +16,7 @@ namespace DiceKingdoms
             ("Ada", 42, 5, 7, 6), ("Bram", 35, 4, 6, 3), ("Cleo", 28, 6, 4, 8), ("Dag", 19, 3, 3, 2),
         };
 
-        // Scores/Header/Stats/<stat>, Scores/Rows/Row N (ScoreboardRow)/Stats/<stat> (ScoreboardStat), Close Button.
+        // Scores/Header (ScoreboardRow, no island)/Stats/<stat>, Scores/Rows/Row N (ScoreboardRow)/Stats/<stat> (ScoreboardStat), Close Button.
         public static GameObject Build(Transform parent)
         {
             if (Object.FindObjectsOfType<Island>(true).Length == 0) BuildIslands();
@@ -29,16 +29,11 @@ namespace DiceKingdoms
 
             var scores = BoardUi.Node("Scores", screen.transform, 1100f, 560f);
             BoardUi.Layout<VerticalLayoutGroup>(scores, 6f);
-            var header = BoardUi.Node("Header", scores.transform, 1100f, 40f);
-            BoardUi.Layout<HorizontalLayoutGroup>(header, 8f);
-            BoardUi.Text("Player", header.transform, "Player", 240f);
-            var headerStats = BoardUi.Node("Stats", header.transform);
-            BoardUi.Layout<HorizontalLayoutGroup>(headerStats, 8f);
-            for (int i = 0; i < Stats.Length; i++)
-            {
-                var column = Cell(Stats[i], headerStats.transform, StatTips[i]);
-                BoardUi.Text("Label", column.transform, Stats[i], 80f);
-            }
+            // The header is a row of the same prefab with no island: its cells name the columns.
+            var header = BuildRow(scores.transform);
+            header.name = "Header";
+            header.playerName.text = "Player";
+            for (int i = 0; i < Stats.Length; i++) header.stats[i].Show(Stats[i]);
             var rows = BoardUi.Node("Rows", scores.transform, 1100f, 480f);
             BoardUi.Layout<VerticalLayoutGroup>(rows, 4f);
 

@@ -61,7 +61,8 @@ namespace DiceKingdoms.Interface
             if (okButton != null) okButton.gameObject.SetActive(!confirm);
             if (dontShowAgain != null)
             {
-                dontShowAgain.gameObject.SetActive(!string.IsNullOrEmpty(id));
+                // The toggle sits in its row with its label; the whole row shows only for an id.
+                dontShowAgain.transform.parent.gameObject.SetActive(!string.IsNullOrEmpty(id));
                 dontShowAgain.Value = false;
             }
             Open();

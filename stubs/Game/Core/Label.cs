@@ -7,7 +7,8 @@ namespace DiceKingdoms.Interface
     public class Label : MonoBehaviour
     {
         public TMP_Text visual;
-        private StructuredText _text;
+        // Private and not serialized, so (as in Unity) Instantiate does not copy it to a clone.
+        [System.NonSerialized] private StructuredText _text;
 
         public StructuredText Text
         {
