@@ -85,13 +85,14 @@ namespace GameHost
                     "click" => Click(rest),
                     "hover" => Hover(rest),
                     "drag" => Drag(rest),
+                    "scroll" => Drag(rest, true),
                     "set" => Set(rest),
                     "key" => Key(rest),
                     "scene" => LoadScene(rest),
                     "open" => Open(rest),
                     "frames" => Frames(rest),
                     "quit" => QuitCommand(),
-                    _ => "unknown command: " + verb + " (screen, click, hover, drag, set, key, scene, open, frames, quit)",
+                    _ => "unknown command: " + verb + " (screen, click, hover, drag, scroll, set, key, scene, open, frames, quit)",
                 };
                 if (_running && verb != "screen" && verb != "frames") EngineLoop.Frames(FramesPerCommand);
             }
@@ -126,16 +127,18 @@ namespace GameHost
             return "hovering " + Targets.PathOf(go) + exited;
         }
 
-        private string Drag(string rest)
+        // drag TARGET DX DY, or with wheel: scroll TARGET DX DY (the mouse wheel over TARGET).
+        private string Drag(string rest, bool wheel = false)
         {
             var tokens = Tokens(rest);
             if (tokens.Count < 3 || !TryFloat(tokens[^2], out var dx) || !TryFloat(tokens[^1], out var dy))
-                return "usage: drag TARGET DX DY";
+                return wheel ? "usage: scroll TARGET DX DY" : "usage: drag TARGET DX DY";
             var target = string.Join(" ", tokens.Take(tokens.Count - 2));
             var go = Targets.Find(target, false);
             if (go == null) return "no such target: " + target;
-            PointerInput.Drag(go, new Vector2(dx, dy));
-            return $"dragged {Targets.PathOf(go)} by {Num(dx)},{Num(dy)}";
+            if (wheel) PointerInput.Scroll(go, new Vector2(dx, dy));
+            else PointerInput.Drag(go, new Vector2(dx, dy));
+            return $"{(wheel ? "scrolled" : "dragged")} {Targets.PathOf(go)} by {Num(dx)},{Num(dy)}";
         }
 
         private string Set(string rest)

@@ -9,7 +9,7 @@ namespace GameHost
         public static int Main(string[] args)
         {
             using var host = Host.Start(Directory.GetCurrentDirectory(), args);
-            Console.WriteLine("ready (commands: screen, click, hover, drag, set, key, scene, open, frames, quit)");
+            Console.WriteLine("ready (commands: screen, click, hover, drag, scroll, set, key, scene, open, frames, quit)");
             string line;
             while (host.Running && (line = Console.ReadLine()) != null)
                 Console.Write(host.Run(line));

@@ -35,6 +35,8 @@ namespace GameHost
 
         public static IEnumerable<string> Describe(GameObject go)
         {
+            var canvas = go.GetComponent<Canvas>();
+            if (canvas != null && !canvas.enabled) yield return "hidden (canvas off)";
             var text = go.GetComponent<TMP_Text>();
             if (text != null && text.enabled) yield return Quote(text.text);
             var toggle = go.GetComponent<Toggle>();

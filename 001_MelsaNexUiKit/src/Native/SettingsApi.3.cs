@@ -286,6 +286,13 @@ public sealed partial class SettingsBlockHandle : NativeHandle
             row.IntChanged = step;
         });
 
+    public SettingsRowHandle AddKey(string label, string? keyText, Action? clicked)
+        => AddRow(SettingsRowKind.Key, label, row =>
+        {
+            row.Text = keyText ?? string.Empty;
+            row.Clicked = clicked;
+        });
+
     public SettingsRowHandle AddInfo(string text)
         => AddRow(SettingsRowKind.Info, null, row => row.Text = text ?? string.Empty);
 

@@ -99,6 +99,7 @@ internal static class SettingsPageChrome
         // repeated rebuild-only passes also lengthen measured rows; Remapping's arrow crossed Close that way
         SettingsCloseShift.Update(visible, true);
         SettingsViewport.Update(visible, true);
+        SettingsHeaderAlign.Apply(visible);
         if (SettingsPages.IsLobby(visible)) FitLobbyScroll(FindScroll(visible));
     }
 
@@ -131,6 +132,7 @@ internal static class SettingsPageChrome
         // The flag is cleared so that a request after Reset can queue a new pass.
         _refreshQueued = false;
         Active.Clear();
+        SettingsHeaderAlign.Forget();
         for (var i = 0; i < Targets.Count; i++)
         {
             var image = Targets[i].Image;

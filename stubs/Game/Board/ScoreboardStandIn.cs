@@ -61,6 +61,9 @@ namespace DiceKingdoms
             go.AddComponent<Image>();
             BoardUi.Layout<HorizontalLayoutGroup>(go, 8f);
             var name = BoardUi.Text("Player", go.transform, string.Empty, 240f);
+            // A fixed name width keeps the stat columns of every row (and the header) in line.
+            var nameLayout = name.gameObject.AddComponent<LayoutElement>();
+            nameLayout.preferredWidth = nameLayout.minWidth = 240f;
             var statsParent = BoardUi.Node("Stats", go.transform);
             BoardUi.Layout<HorizontalLayoutGroup>(statsParent, 8f);
             var stats = new Il2CppReferenceArray<ScoreboardStat>(Stats.Length);
