@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
 using GameDropdown = DiceKingdoms.Interface.Dropdown;
-using Setting = DiceKingdoms.Meta;
+using Meta = DiceKingdoms.Meta;
 
 namespace MelsaNex.Tests;
 
@@ -125,10 +125,12 @@ public class WidgetTests
         run.Run("frames 2");
         Assert.NotEqual(Child(flexible, 0).anchoredPosition.y, Child(flexible, 2).anchoredPosition.y);
 
+        // Remove takes only a widget under the container; Clear hides the children at once.
+        grid.Remove(fixedButton);
+        Assert.True(fixedButton.IsAlive);
         row.Remove(fixedButton);
-        body.Remove(fixedButton);
         grid.Clear();
-        Assert.Equal(0, grid.Root.GetChild(0).gameObject.activeSelf ? 1 : 0);
+        Assert.False(grid.Root.GetChild(0).gameObject.activeSelf);
         run.Run("frames 1");
         Assert.False(fixedButton.IsAlive);
         Assert.Equal((3, 0), (row.Root.childCount, grid.Root.childCount));
@@ -187,9 +189,8 @@ public class WidgetTests
         Assert.Contains("Text  \"An image: move the mouse or the wheel over it.\"", screen);
         Assert.DoesNotContain("A toggle with the game's own tooltip.", screen);
         Assert.Contains("\"Image Move uv=(0.50, 0.50)", screen);
-        PointerInput.Scroll(GameObject.Find("MelsaNex UiKit [Above]/DM Window/DM Body/DM ScrollView/DM Viewport/DM Content/DM Image/DM Picture"), new Vector2(0, -2));
-        run.Run("frames 1");
-        System.Console.Error.WriteLine("XX " + run.Screen().Split("Template policy")[1].Substring(0, 120));
+        PointerInput.Scroll(GameObject.Find("DM Picture"), new Vector2(0, -2));
+        Assert.Contains("\"Image wheel: -2\"", run.Screen());
 
         run.Run("hover none", "frames 30");
         Assert.DoesNotContain("DM Tooltip ", run.Screen());
@@ -207,8 +208,8 @@ public class WidgetTests
         {
             // A screen without the game's controls to copy.
             foreach (var c in Object.FindObjectsOfType<DiceKingdoms.Interface.ButtonLabel>(true)) Object.DestroyImmediate(c);
-            foreach (var c in Object.FindObjectsOfType<Setting.SettingInterfaceBool>(true)) Object.DestroyImmediate(c);
-            foreach (var c in Object.FindObjectsOfType<Setting.SettingInterfaceFloat>(true)) Object.DestroyImmediate(c);
+            foreach (var c in Object.FindObjectsOfType<Meta.SettingInterfaceBool>(true)) Object.DestroyImmediate(c);
+            foreach (var c in Object.FindObjectsOfType<Meta.SettingInterfaceFloat>(true)) Object.DestroyImmediate(c);
             foreach (var c in Object.FindObjectsOfType<GameDropdown>(true)) Object.DestroyImmediate(c);
             foreach (var c in Object.FindObjectsOfType<UnityEngine.UI.Scrollbar>(true)) Object.DestroyImmediate(c);
         }
