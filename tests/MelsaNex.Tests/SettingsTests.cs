@@ -15,6 +15,7 @@ public class SettingsTests
         var count = 3;
         var slid = -1f;
         var picked = -1;
+        var keyClicks = 0;
         SettingsRowHandle info = null;
         scope.Native.Settings.AddTab("t.tab", "Test tab", tab =>
         {
@@ -29,6 +30,7 @@ public class SettingsTests
                 info = block.AddInfo("info start");
                 block.AddSlider("Block slider", 0, 10, 4, value => slid = value, "0", true);
                 block.AddDropdown("Block dropdown", new[] { "A", "B" }, 0, index => picked = index);
+                block.AddKey("Block key", "F7", () => keyClicks++);
             },
         });
 
@@ -37,10 +39,11 @@ public class SettingsTests
         Assert.Equal(4, count);
         Assert.Contains("DM Settings Value  \"n4\"", run.Screen());
 
-        run.Run("click Game", "set \"Block slider\" 7.4", "set \"Block dropdown\" B");
+        run.Run("click Game", "set \"Block slider\" 7.4", "set \"Block dropdown\" B", "click F7");
         info.SetText("info changed");
         Assert.Equal(7f, slid);
         Assert.Equal(1, picked);
+        Assert.Equal(1, keyClicks);
         var screen = run.Screen();
         Assert.Contains("DM Settings Header  \"Test block\"", screen);
         Assert.Contains("DM Settings Info  \"info changed\"", screen);
