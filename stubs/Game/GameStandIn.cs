@@ -95,18 +95,10 @@ namespace DiceKingdoms
         // A bar pinned to the top right corner, its buttons laid out from right to left.
         private static Transform Bar(Transform canvas, string holderName, string barName)
         {
-            var holder = GameControls.Rect(holderName, canvas);
-            holder.anchorMin = holder.anchorMax = holder.pivot = Vector2.one;
-            holder.anchoredPosition = new Vector2(-16f, -16f);
-            holder.sizeDelta = new Vector2(600f, 40f);
+            var holder = Pin(GameControls.Rect(holderName, canvas), Vector2.one, new Vector2(600f, 40f), new Vector2(-16f, -16f));
+            holder.pivot = Vector2.one;
             var bar = GameControls.Stretch(GameControls.Rect(barName, holder));
-            var layout = bar.gameObject.AddComponent<HorizontalLayoutGroup>();
-            layout.childAlignment = TextAnchor.MiddleRight;
-            layout.spacing = 8f;
-            layout.childControlWidth = false;
-            layout.childControlHeight = false;
-            layout.childForceExpandWidth = false;
-            layout.childForceExpandHeight = false;
+            GameControls.Layout<HorizontalLayoutGroup>(bar.gameObject, 8f, TextAnchor.MiddleRight);
             return bar;
         }
 
@@ -130,30 +122,15 @@ namespace DiceKingdoms
             GameControls.AddImage(window.gameObject, "Background-3");
 
             var icon = GameControls.Text(window, "Icon", string.Empty, 64f);
-            var iconRect = icon.GetComponent<RectTransform>();
-            iconRect.anchorMin = iconRect.anchorMax = new Vector2(0.5f, 1f);
-            iconRect.sizeDelta = new Vector2(96f, 96f);
-            iconRect.anchoredPosition = new Vector2(0f, -70f);
+            Pin(icon.GetComponent<RectTransform>(), new Vector2(0.5f, 1f), new Vector2(96f, 96f), new Vector2(0f, -70f));
             icon.visual.alignment = TMPro.TextAlignmentOptions.Center;
 
             var text = GameControls.Text(window, "Text", string.Empty, 22f);
-            var textRect = text.GetComponent<RectTransform>();
-            textRect.anchorMin = textRect.anchorMax = new Vector2(0.5f, 0.5f);
-            textRect.sizeDelta = new Vector2(560f, 120f);
-            textRect.anchoredPosition = new Vector2(0f, -10f);
+            Pin(text.GetComponent<RectTransform>(), new Vector2(0.5f, 0.5f), new Vector2(560f, 120f), new Vector2(0f, -10f));
             text.visual.alignment = TMPro.TextAlignmentOptions.Center;
 
-            var buttons = GameControls.Rect("Buttons", window);
-            buttons.anchorMin = buttons.anchorMax = new Vector2(0.5f, 0f);
-            buttons.sizeDelta = new Vector2(560f, 40f);
-            buttons.anchoredPosition = new Vector2(0f, 40f);
-            var layout = buttons.gameObject.AddComponent<HorizontalLayoutGroup>();
-            layout.childAlignment = TextAnchor.MiddleCenter;
-            layout.spacing = 16f;
-            layout.childControlWidth = false;
-            layout.childControlHeight = false;
-            layout.childForceExpandWidth = false;
-            layout.childForceExpandHeight = false;
+            var buttons = Pin(GameControls.Rect("Buttons", window), new Vector2(0.5f, 0f), new Vector2(560f, 40f), new Vector2(0f, 40f));
+            GameControls.Layout<HorizontalLayoutGroup>(buttons.gameObject, 16f, TextAnchor.MiddleCenter);
 
             var modal = root.gameObject.AddComponent<ConfirmModal>();
             modal.iconLabel = icon;
@@ -162,19 +139,21 @@ namespace DiceKingdoms
             modal.yesButton = GameControls.LabelButton(buttons, "Yes", "Yes", null).GetComponent<BaseButton>();
             modal.okButton = GameControls.LabelButton(buttons, "OK", "OK", null).GetComponent<BaseButton>();
 
-            var dontShow = GameControls.Rect("Dont Show Again", window);
-            dontShow.anchorMin = dontShow.anchorMax = new Vector2(0.5f, 0f);
-            dontShow.sizeDelta = new Vector2(320f, 32f);
-            dontShow.anchoredPosition = new Vector2(0f, 90f);
+            var dontShow = Pin(GameControls.Rect("Dont Show Again", window), new Vector2(0.5f, 0f), new Vector2(320f, 32f), new Vector2(0f, 90f));
             var toggle = GameControls.Toggle(dontShow, "Toggle", false);
             toggle.GetComponent<RectTransform>().anchorMin = toggle.GetComponent<RectTransform>().anchorMax = new Vector2(0f, 0.5f);
             var label = GameControls.Text(dontShow, "Label", "Don't show again", 18f);
-            var labelRect = label.GetComponent<RectTransform>();
-            labelRect.anchorMin = labelRect.anchorMax = new Vector2(0f, 0.5f);
-            labelRect.pivot = new Vector2(0f, 0.5f);
-            labelRect.sizeDelta = new Vector2(260f, 32f);
-            labelRect.anchoredPosition = new Vector2(48f, 0f);
+            Pin(label.GetComponent<RectTransform>(), new Vector2(0f, 0.5f), new Vector2(260f, 32f), new Vector2(48f, 0f)).pivot = new Vector2(0f, 0.5f);
             modal.dontShowAgain = toggle;
+        }
+
+        // Anchors rect at one point of its parent, with a fixed size and offset from there.
+        private static RectTransform Pin(RectTransform rect, Vector2 anchor, Vector2 size, Vector2 position)
+        {
+            rect.anchorMin = rect.anchorMax = anchor;
+            rect.sizeDelta = size;
+            rect.anchoredPosition = position;
+            return rect;
         }
 
         // Tooltips (ToolTips) / Tooltip (ToolTip, inactive) / Text.

@@ -14,8 +14,6 @@ namespace GameHost
         private readonly ManualLogSource _log = new ManualLogSource("BepInEx");
         private readonly List<(BepInPlugin Metadata, BasePlugin Plugin)> _loaded = new();
 
-        public IReadOnlyList<string> LoadedGuids => _loaded.Select(p => p.Metadata.GUID).ToList();
-
         public void LoadAll(params Assembly[] assemblies)
         {
             IL2CPPChainloader.Instance = new IL2CPPChainloader();

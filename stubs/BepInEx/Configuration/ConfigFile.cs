@@ -13,10 +13,6 @@ namespace BepInEx.Configuration
         private readonly List<ConfigDefinition> _order = new();
         private readonly Dictionary<ConfigDefinition, string> _orphaned = new();
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's asset types (Texture, Texture2D, Sprite, Material, Shader, Font) and Resources: data only, no drawing.
+// Stand-in for UnityEngine's asset types (Texture, Texture2D, Sprite, Material, Shader) and Resources: data only, no drawing.
 using System;
 using System.Linq;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -14,7 +14,6 @@ namespace UnityEngine
     {
         internal int widthValue, heightValue;
         public Texture() { }
-        public Texture(IntPtr pointer) : base(pointer) { }
         public virtual int width { get => widthValue; set => widthValue = value; }
         public virtual int height { get => heightValue; set => heightValue = value; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
@@ -35,7 +34,6 @@ namespace UnityEngine
             this.format = format;
             _pixels = new Color[Math.Max(0, width * height)];
         }
-        public Texture2D(IntPtr pointer) : base(pointer) { }
 
         public TextureFormat format { get; }
         public static Texture2D whiteTexture
@@ -51,13 +49,9 @@ namespace UnityEngine
             }
         }
 
-        public Color GetPixel(int x, int y) => _pixels[Math.Clamp(y, 0, heightValue - 1) * widthValue + Math.Clamp(x, 0, widthValue - 1)];
-        public void SetPixel(int x, int y, Color color) => _pixels[y * widthValue + x] = color;
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
         public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => (Color)c).ToArray());
         public void SetPixels32(Il2CppStructArray<Color32> colors) => SetPixels32(colors.ToArray());
         public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
-        public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
@@ -67,12 +61,10 @@ namespace UnityEngine
         private Sprite() { }
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
         public Vector4 border { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
             Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) =>
@@ -99,24 +91,13 @@ namespace UnityEngine
     public class Material : Object
     {
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? string.Empty; }
-        public Material(Material source) { shader = source.shader; color = source.color; mainTexture = source.mainTexture; name = source.name; }
         private static readonly int MainTex = Shader.PropertyToID("_MainTex");
         private readonly System.Collections.Generic.Dictionary<int, Texture> _textures = new();
         public Shader shader { get; set; }
-        public Color color { get; set; } = Color.white;
         public Texture mainTexture { get => GetTexture(MainTex); set => SetTexture(MainTex, value); }
         public bool HasProperty(int id) => id == MainTex || _textures.ContainsKey(id);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public Texture GetTexture(int id) => _textures.TryGetValue(id, out var t) ? t : null;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public void SetTexture(int id, Texture texture) => _textures[id] = texture;
-        public void SetTexture(string name, Texture texture) => SetTexture(Shader.PropertyToID(name), texture);
-    }
-
-    public class Font : Object
-    {
-        public Font() { }
-        public Font(string name) { this.name = name; }
     }
 
     public static class Resources
@@ -125,12 +106,5 @@ namespace UnityEngine
         public static Object[] FindObjectsOfTypeAll(Type type) => Object.Live.Where(o => !o.destroyed && type.IsInstanceOfType(o)).ToArray();
         public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Object> FindObjectsOfTypeAll(Il2CppSystem.Type type) =>
             FindObjectsOfTypeAll(type.SystemType);
-        public static AsyncOperation UnloadUnusedAssets() => new();
-    }
-
-    public class AsyncOperation
-    {
-        public bool isDone => true;
-        public float progress => 1f;
     }
 }

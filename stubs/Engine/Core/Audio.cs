@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine's AudioClip and AudioSource: clips are named data, playing only counts (no sound here).
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -10,7 +9,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new() { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
@@ -18,13 +16,7 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
-        public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
-        public bool mute { get; set; }
         public readonly List<AudioClip> Played = new();
         public void PlayOneShot(AudioClip clip) { if (clip != null) Played.Add(clip); }
-        public void PlayOneShot(AudioClip clip, float volumeScale) => PlayOneShot(clip);
-        public void Play() { if (clip != null) Played.Add(clip); }
-        public void Stop() { }
     }
 }

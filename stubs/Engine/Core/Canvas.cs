@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Canvas, CanvasGroup, CanvasRenderer, Camera and RectTransformUtility: screen-space rect math, no drawing.
+// Stand-in for UnityEngine's Canvas, CanvasGroup, Camera and RectTransformUtility: screen-space rect math, no drawing.
 using System;
 using System.Linq;
 
@@ -9,9 +9,8 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public readonly Type m_Type0, m_Type1;
+        public readonly Type m_Type0;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -26,11 +25,8 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public Camera worldCamera { get; set; }
         public float planeDistance { get; set; } = 100f;
-        public bool pixelPerfect { get; set; }
-        public float referencePixelsPerUnit { get; set; } = 100f;
         public bool isRootCanvas => rootCanvas == this;
         public float scaleFactor
         {
@@ -51,8 +47,6 @@ namespace UnityEngine
                 return root;
             }
         }
-
-        public Rect pixelRect => new(0, 0, Screen.width, Screen.height);
 
         internal void Drive()
         {
@@ -92,24 +86,14 @@ namespace UnityEngine
 
     public sealed class CanvasGroup : Behaviour
     {
-        public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
     }
 
-    public sealed class CanvasRenderer : Component
-    {
-        public bool cullTransparentMesh { get; set; }
-        public void SetAlpha(float alpha) { }
-    }
-
     public sealed class Camera : Behaviour
     {
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public static Camera main => Live.OfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled);
-        public Vector3 WorldToScreenPoint(Vector3 position) => position;
         public Vector3 ScreenToWorldPoint(Vector3 position) => position;
     }
 
@@ -149,8 +133,5 @@ namespace UnityEngine
     {
         public Vector3 center, size;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
-        public Vector3 extents => size * 0.5f;
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
     }
 }

@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        public static bool isPlaying => true;
 
         internal static void ResetStatics() => logMessageReceived = EngineLoop.KeepEngineHandlers(logMessageReceived);
 
@@ -23,8 +22,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Application.Write(message?.ToString(), string.Empty, LogType.Log);
-        public static void LogWarning(object message) => Application.Write(message?.ToString(), string.Empty, LogType.Warning);
         public static void LogError(object message) => Application.Write(message?.ToString(), string.Empty, LogType.Error);
         public static void LogException(Exception exception) =>
             Application.Write($"{exception.GetType().Name}: {exception.Message}", exception.StackTrace ?? string.Empty, LogType.Exception);

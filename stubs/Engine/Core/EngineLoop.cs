@@ -11,8 +11,6 @@ namespace UnityEngine
         internal static readonly List<Object> PendingDestroy = new();
         internal static event Action BeforeUpdate;
 
-        public static int FrameCount => Time.frameCount;
-
         public static void Frames(int n)
         {
             for (var i = 0; i < n; i++) Frame();
@@ -121,8 +119,6 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime => time;
         public static float realtimeSinceStartup => time;
-        public static float deltaTime => Step;
-        public static float unscaledDeltaTime => Step;
         public static float timeScale { get; set; } = 1f;
 
         internal static void Advance() { frameCount++; time += Step; }
@@ -135,6 +131,5 @@ namespace UnityEngine
         internal static int heightValue = 1080;
         public static int width => widthValue;
         public static int height => heightValue;
-        public static float dpi => 96f;
     }
 }

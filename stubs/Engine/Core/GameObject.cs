@@ -13,7 +13,6 @@ namespace UnityEngine
         internal SceneManagement.Scene sceneValue;
         private Transform _transform;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, false) { }
         public GameObject(string name, params Type[] components) : this(name, components != null && components.Any(t => typeof(RectTransform).IsAssignableFrom(t)))
         {
@@ -35,14 +34,11 @@ namespace UnityEngine
 
         public Transform transform => _transform;
         internal void ReplaceTransform(Transform t) { components[components.IndexOf(_transform)] = t; _transform = t; }
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string value) => tag == value;
         public SceneManagement.Scene scene => sceneValue;
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => activeSelfValue && !destroyed && (_transform.parent is null || _transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -63,42 +59,24 @@ namespace UnityEngine
                 return _transform;
             }
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var needed in new[] { req.m_Type0, req.m_Type1 })
-                    if (needed != null && needed != type && GetComponent(needed) is null) AddComponent(needed);
+                if (req.m_Type0 != null && req.m_Type0 != type && GetComponent(req.m_Type0) is null) AddComponent(req.m_Type0);
             var component = Component.Create(type, this);
             components.Add(component);
             if (activeInHierarchy) Messages.Activate(component);
             return component;
         }
 
-        public Component AddComponent(Il2CppSystem.Type type) => AddComponent(type.SystemType);
-
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
-        public Component GetComponent(Il2CppSystem.Type type) => GetComponent(type.SystemType);
-        public Component GetComponent(string type) => components.FirstOrDefault(c => c.GetType().Name == type);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
-        public Component[] GetComponents(Type type) => components.Where(type.IsInstanceOfType).ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(components.OfType<T>()); }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive) =>
-            (Component)GetComponentsInChildren<Component>(includeInactive).FirstOrDefault(type.IsInstanceOfType);
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) =>
             _transform.SelfAndDescendants(includeInactive).SelectMany(t => t.gameObject.components.OfType<T>()).ToArray();
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) =>
-            GetComponentsInChildren<Component>(includeInactive).Where(type.IsInstanceOfType).ToArray();
-        public Component[] GetComponentsInChildren(Il2CppSystem.Type type, bool includeInactive = false) =>
-            GetComponentsInChildren(type.SystemType, includeInactive);
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
-        public Component GetComponentInParent(Type type) => (Component)GetComponentsInParent<Component>(false).FirstOrDefault(type.IsInstanceOfType);
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
             var result = new List<T>();

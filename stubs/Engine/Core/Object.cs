@@ -50,15 +50,10 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => IsAlive(o);
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             (T)Cloner.Clone(original, parent, worldPositionStays);
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false);
-        public static Object Instantiate(Object original, Transform parent, bool worldPositionStays) => Cloner.Clone(original, parent, worldPositionStays);
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t)
@@ -106,18 +101,14 @@ namespace UnityEngine
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindByType(typeof(T), false).OfType<T>().FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindByType(typeof(T), includeInactive).OfType<T>().FirstOrDefault();
         public static Il2CppReferenceArray<T> FindObjectsOfType<T>() where T : Object => FindByType(typeof(T), false).OfType<T>().ToArray();
         public static Il2CppReferenceArray<T> FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             FindByType(typeof(T), includeInactive).OfType<T>().ToArray();
-        public static Object[] FindObjectsOfType(Il2CppSystem.Type type) => FindByType(type.SystemType, false);
-        public static Object FindObjectOfType(Il2CppSystem.Type type) => FindByType(type.SystemType, false).FirstOrDefault();
     }
 
     public class ScriptableObject : Object
     {
         public ScriptableObject() { }
-        public ScriptableObject(IntPtr pointer) : base(pointer) { }
         public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
 }

@@ -13,14 +13,8 @@ namespace UnityEngine.SceneManagement
         internal int handleValue;
         internal Scene(int handle) { handleValue = handle; }
         private SceneManager.SceneData Data => SceneManager.DataOf(handleValue);
-        public int handle => handleValue;
         public string name => SceneManager.NameOf(handleValue);
-        public string path => name;
-        public bool isLoaded => Data != null;
-        public int buildIndex => Data?.BuildIndex ?? -1;
-        public int rootCount => Data?.Roots.Count ?? 0;
         public bool IsValid() => Data != null;
-        public GameObject[] GetRootGameObjects() => Data?.Roots.ToArray() ?? Array.Empty<GameObject>();
         public static bool operator ==(Scene a, Scene b) => a.handleValue == b.handleValue;
         public static bool operator !=(Scene a, Scene b) => a.handleValue != b.handleValue;
         public bool Equals(Scene other) => handleValue == other.handleValue;
@@ -81,10 +75,7 @@ namespace UnityEngine.SceneManagement
             }
         }
 
-        public static int sceneCount => Loaded.Count;
         public static Scene GetActiveScene() => new(Active.Handle);
-        public static Scene GetSceneAt(int index) => new(Loaded[index].Handle);
-        public static Scene GetSceneByName(string name) => new(Loaded.FirstOrDefault(s => s.Name == name)?.Handle ?? 0);
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
 
@@ -110,8 +101,6 @@ namespace UnityEngine.SceneManagement
             if (mode == LoadSceneMode.Single) Raise(activeSceneChanged, h => h(new Scene(previous.Handle), new Scene(data.Handle)));
             Raise(sceneLoaded, h => h(new Scene(data.Handle), mode));
         }
-
-        public static void MoveGameObjectToScene(GameObject go, Scene scene) => MoveToScene(go, scene);
 
         internal static void MoveToScene(GameObject root, Scene scene)
         {

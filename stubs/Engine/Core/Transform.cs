@@ -25,8 +25,6 @@ namespace UnityEngine
 
         public virtual Vector3 localPosition { get => localPositionValue; set => localPositionValue = value; }
         public Vector3 localScale { get => localScaleValue; set => localScaleValue = value; }
-        public Quaternion localRotation { get => Quaternion.identity; set { } }
-        public Quaternion rotation { get => Quaternion.identity; set { } }
         public Vector3 lossyScale => parentValue is null ? localScaleValue : Vector3.Scale(parentValue.lossyScale, localScaleValue);
         public Vector3 position
         {
@@ -73,9 +71,6 @@ namespace UnityEngine
             parentValue.ChildrenChanged();
         }
 
-        public void DetachChildren() { foreach (var c in children.ToList()) c.SetParent(null, true); }
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             if (destroyed || ReferenceEquals(newParent, parentValue)) return;
@@ -166,11 +161,6 @@ namespace UnityEngine
         public Vector2 pivot { get => pivotValue; set => pivotValue = value; }
         public Vector2 sizeDelta { get => sizeDeltaValue; set => sizeDeltaValue = value; }
         public Vector2 anchoredPosition { get => anchoredPositionValue; set => anchoredPositionValue = value; }
-        public Vector3 anchoredPosition3D
-        {
-            get => new(anchoredPositionValue.x, anchoredPositionValue.y, localPositionValue.z);
-            set { anchoredPositionValue = value; localPositionValue.z = value.z; }
-        }
 
         public Vector2 offsetMin
         {
@@ -265,7 +255,5 @@ namespace UnityEngine
             GetWorldCorners(values);
             for (var i = 0; i < 4; i++) corners[i] = values[i];
         }
-
-        public void ForceUpdateRectTransforms() { }
     }
 }

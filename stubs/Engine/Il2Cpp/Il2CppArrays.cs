@@ -1,4 +1,4 @@
-// Stand-in for Il2CppInterop's array wrappers (Il2CppArrayBase, Il2CppReferenceArray, Il2CppStructArray, Il2CppStringArray).
+// Stand-in for Il2CppInterop's array wrappers (Il2CppArrayBase, Il2CppReferenceArray, Il2CppStructArray).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -7,7 +7,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 {
     public interface IIl2CppArrayClone
     {
-        Array Items { get; }
         object CloneWith(Func<object, object> map);
     }
 
@@ -23,7 +22,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)Values).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => Values.GetEnumerator();
         public T[] ToArray() => (T[])Values.Clone();
-        Array IIl2CppArrayClone.Items => Values;
 
         object IIl2CppArrayClone.CloneWith(Func<object, object> map)
         {
@@ -31,8 +29,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
             for (var i = 0; i < copy.Length; i++) copy[i] = (T)map(Values[i]);
             return Activator.CreateInstance(GetType(), new object[] { copy });
         }
-
-        public static implicit operator T[](Il2CppArrayBase<T> array) => array?.Values;
     }
 
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : class
@@ -46,13 +42,5 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     {
         public Il2CppStructArray(long size) : base(new T[size]) { }
         public Il2CppStructArray(T[] values) : base((T[])values?.Clone()) { }
-        public static implicit operator Il2CppStructArray<T>(T[] values) => values == null ? null : new Il2CppStructArray<T>(values);
-    }
-
-    public class Il2CppStringArray : Il2CppArrayBase<string>
-    {
-        public Il2CppStringArray(long size) : base(new string[size]) { }
-        public Il2CppStringArray(string[] values) : base((string[])values?.Clone()) { }
-        public static implicit operator Il2CppStringArray(string[] values) => values == null ? null : new Il2CppStringArray(values);
     }
 }

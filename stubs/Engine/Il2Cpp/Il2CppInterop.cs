@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Il2CppInterop.Runtime.InteropTypes;
 
 namespace Il2CppInterop.Runtime.InteropTypes
 {
@@ -12,7 +11,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         private IntPtr _pointer;
 
         public Il2CppObjectBase() { }
-        public Il2CppObjectBase(IntPtr pointer) { }
 
         public IntPtr Pointer
         {
@@ -64,7 +62,6 @@ namespace Il2CppInterop.Runtime.Injection
 
         public static void RegisterTypeInIl2Cpp<T>() where T : class => Registered.Add(typeof(T));
         public static bool IsTypeRegisteredInIl2Cpp(Type type) => Registered.Contains(type);
-        public static bool IsTypeRegisteredInIl2Cpp<T>() where T : class => Registered.Contains(typeof(T));
     }
 }
 

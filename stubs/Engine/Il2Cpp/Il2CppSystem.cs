@@ -9,7 +9,6 @@ namespace Il2CppSystem
     public class Object : Il2CppObjectBase
     {
         public Object() { }
-        public Object(IntPtr pointer) : base(pointer) { }
 
         public Type GetIl2CppType() => Type.Wrap(CastSource.GetType());
         public T Unbox<T>() where T : struct => CastSource is T value ? value : (T)Convert.ChangeType(CastSource, typeof(T));
@@ -32,7 +31,6 @@ namespace Il2CppSystem
         internal override object CastSource => Value;
         public override string ToString() => Value;
         public static implicit operator String(string value) => value == null ? null : new String(value);
-        public static implicit operator string(String value) => value?.Value;
     }
 
     public sealed class Type : Object
@@ -50,14 +48,12 @@ namespace Il2CppSystem
             }
         }
         public string Name => SystemType.Name;
-        public string FullName => SystemType.FullName;
         public override string ToString() => SystemType.ToString();
     }
 
     public static class Enum
     {
         public static Object ToObject(Type enumType, int value) => new Boxed(System.Enum.ToObject(enumType.SystemType, value));
-        public static Object ToObject(Type enumType, long value) => new Boxed(System.Enum.ToObject(enumType.SystemType, value));
     }
 
     public sealed class Delegate : Object
@@ -70,19 +66,11 @@ namespace Il2CppSystem
             var combined = System.Delegate.Combine(a, b);
             return combined == null ? null : new Delegate(combined);
         }
-        public static Delegate Remove(System.Delegate source, System.Delegate value)
-        {
-            var removed = System.Delegate.Remove(source, value);
-            return removed == null ? null : new Delegate(removed);
-        }
     }
 
     public delegate void Action();
     public delegate void Action<in T>(T obj);
     public delegate void Action<in T1, in T2>(T1 arg1, T2 arg2);
-    public delegate void Action<in T1, in T2, in T3>(T1 arg1, T2 arg2, T3 arg3);
-    public delegate TResult Func<out TResult>();
-    public delegate TResult Func<in T, out TResult>(T arg);
 
     public sealed class FormattableString : Object
     {
@@ -111,18 +99,6 @@ namespace Il2CppSystem.Collections.Generic
     public class List<T> : Object, IEnumerable<T>
     {
         private readonly System.Collections.Generic.List<T> _items = new();
-        public List() { }
-        public List(IEnumerable<T> items) { _items.AddRange(items); }
-        public int Count => _items.Count;
-        public T this[int index] { get => _items[index]; set => _items[index] = value; }
-        public void Add(T item) => _items.Add(item);
-        public bool Remove(T item) => _items.Remove(item);
-        public void RemoveAt(int index) => _items.RemoveAt(index);
-        public void Insert(int index, T item) => _items.Insert(index, item);
-        public bool Contains(T item) => _items.Contains(item);
-        public int IndexOf(T item) => _items.IndexOf(item);
-        public void Clear() => _items.Clear();
-        public T[] ToArray() => _items.ToArray();
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
@@ -130,15 +106,9 @@ namespace Il2CppSystem.Collections.Generic
     public class Dictionary<TKey, TValue> : Object, IEnumerable<KeyValuePair<TKey, TValue>>
     {
         private readonly System.Collections.Generic.Dictionary<TKey, TValue> _items = new();
-        public int Count => _items.Count;
         public TValue this[TKey key] { get => _items[key]; set => _items[key] = value; }
-        public void Add(TKey key, TValue value) => _items.Add(key, value);
-        public bool Remove(TKey key) => _items.Remove(key);
-        public bool ContainsKey(TKey key) => _items.ContainsKey(key);
         public bool TryGetValue(TKey key, out TValue value) => _items.TryGetValue(key, out value);
         public void Clear() => _items.Clear();
-        public IEnumerable<TKey> Keys => _items.Keys;
-        public IEnumerable<TValue> Values => _items.Values;
         public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }

@@ -33,11 +33,6 @@ namespace UnityEngine.Localization
     public class LocalizedString : Il2CppSystem.Object
     {
         public LocalizedString() { }
-        public LocalizedString(string tableReference, string tableEntryReference)
-        {
-            TableReference = tableReference;
-            TableEntryReference = tableEntryReference;
-        }
 
         public string TableReference { get; set; }
         public string TableEntryReference { get; set; }

@@ -17,7 +17,7 @@ namespace DiceKingdoms
             var screen = BoardUi.Node("Rules", parent, 1000f, 700f);
             screen.SetActive(false);
             screen.AddComponent<Image>();
-            BoardUi.Layout<VerticalLayoutGroup>(screen, 12f);
+            GameControls.Layout<VerticalLayoutGroup>(screen, 12f, controlSize: true);
             BoardUi.Text("Title", screen.transform, "Rules", 400f, 48f);
 
             var dropdown = GameControls.Dropdown(screen.transform, "Civilization");

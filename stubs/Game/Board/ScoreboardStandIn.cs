@@ -24,18 +24,18 @@ namespace DiceKingdoms
             var screen = BoardUi.Node("Scoreboard", parent, 1200f, 700f);
             screen.SetActive(false);
             screen.AddComponent<Image>();
-            BoardUi.Layout<VerticalLayoutGroup>(screen, 12f);
+            GameControls.Layout<VerticalLayoutGroup>(screen, 12f, controlSize: true);
             BoardUi.Text("Title", screen.transform, "Scoreboard", 400f, 48f);
 
             var scores = BoardUi.Node("Scores", screen.transform, 1100f, 560f);
-            BoardUi.Layout<VerticalLayoutGroup>(scores, 6f);
+            GameControls.Layout<VerticalLayoutGroup>(scores, 6f, controlSize: true);
             // The header is a row of the same prefab with no island: its cells name the columns.
             var header = BuildRow(scores.transform);
             header.name = "Header";
             header.playerName.text = "Player";
             for (int i = 0; i < Stats.Length; i++) header.stats[i].Show(Stats[i]);
             var rows = BoardUi.Node("Rows", scores.transform, 1100f, 480f);
-            BoardUi.Layout<VerticalLayoutGroup>(rows, 4f);
+            GameControls.Layout<VerticalLayoutGroup>(rows, 4f, controlSize: true);
 
             var scoreboard = screen.AddComponent<Scoreboard>();
             scoreboard.rowsParent = rows.transform;
@@ -59,13 +59,13 @@ namespace DiceKingdoms
         {
             var go = BoardUi.Node("Row", parent, 1100f, 48f);
             go.AddComponent<Image>();
-            BoardUi.Layout<HorizontalLayoutGroup>(go, 8f);
+            GameControls.Layout<HorizontalLayoutGroup>(go, 8f, controlSize: true);
             var name = BoardUi.Text("Player", go.transform, string.Empty, 240f);
             // A fixed name width keeps the stat columns of every row (and the header) in line.
             var nameLayout = name.gameObject.AddComponent<LayoutElement>();
             nameLayout.preferredWidth = nameLayout.minWidth = 240f;
             var statsParent = BoardUi.Node("Stats", go.transform);
-            BoardUi.Layout<HorizontalLayoutGroup>(statsParent, 8f);
+            GameControls.Layout<HorizontalLayoutGroup>(statsParent, 8f, controlSize: true);
             var stats = new Il2CppReferenceArray<ScoreboardStat>(Stats.Length);
             for (int i = 0; i < Stats.Length; i++)
             {

@@ -20,8 +20,6 @@ namespace DiceKingdoms.Interface
         private State _state = State.Enabled;
         private bool _hovered;
 
-        public State CurrentState => _state;
-
         public bool Interactable
         {
             get => unityButton == null || unityButton.interactable;

@@ -11,8 +11,6 @@ namespace DiceKingdoms.Interface
         public Il2CppReferenceArray<Il2CppSystem.Object> values;
         public Il2CppSystem.Action<Il2CppSystem.Object> onChange;
 
-        public Il2CppSystem.Object Value => dropdown != null ? ValueAt(dropdown.value) : null;
-
         private void Awake()
         {
             if (dropdown == null) dropdown = GetComponent<TMP_Dropdown>();

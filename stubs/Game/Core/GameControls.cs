@@ -25,6 +25,18 @@ namespace DiceKingdoms.Interface
             return rt;
         }
 
+        // A horizontal or vertical layout group that does not stretch its children (and sizes them only when asked).
+        public static T Layout<T>(GameObject go, float spacing, TextAnchor alignment = TextAnchor.UpperLeft, bool controlSize = false)
+            where T : HorizontalOrVerticalLayoutGroup
+        {
+            var group = go.AddComponent<T>();
+            group.childAlignment = alignment;
+            group.spacing = spacing;
+            group.childControlWidth = group.childControlHeight = controlSize;
+            group.childForceExpandWidth = group.childForceExpandHeight = false;
+            return group;
+        }
+
         public static Image AddImage(GameObject go, string sprite)
         {
             var image = go.AddComponent<Image>();

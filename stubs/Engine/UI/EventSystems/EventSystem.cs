@@ -20,7 +20,6 @@ namespace UnityEngine.EventSystems
         }
 
         public GameObject currentSelectedGameObject => _selected;
-        public bool alreadySelecting => _selecting;
 
         public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
 

@@ -18,7 +18,6 @@ namespace UnityEngine.InputSystem
         public struct CallbackContext
         {
             internal InputAction Source;
-            public InputAction action => Source;
         }
 
         private readonly string _binding;

@@ -7,12 +7,11 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public class TMP_Dropdown : Selectable, IPointerClickHandler, ISubmitHandler, ICancelHandler
+    public class TMP_Dropdown : Selectable, IPointerClickHandler
     {
         [System.Serializable]
         public class OptionData
         {
-            public OptionData() { }
             public OptionData(string text) { this.text = text; }
             public string text { get; set; }
         }
@@ -49,7 +48,6 @@ namespace TMPro
             if (placeholder != null) placeholder.enabled = _options.Count == 0 || _value == -1;
         }
 
-        public void AddOptions(List<OptionData> options) { _options.AddRange(options); RefreshShownValue(); }
         public void AddOptions(List<string> options) { foreach (var o in options) _options.Add(new OptionData(o)); RefreshShownValue(); }
 
         public void ClearOptions()
@@ -93,7 +91,5 @@ namespace TMPro
         }
 
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
-        public virtual void OnSubmit(BaseEventData eventData) => Show();
-        public virtual void OnCancel(BaseEventData eventData) => Hide();
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for TextMeshPro's TMP_InputField (text with onValueChanged, focus, onEndEdit when focus leaves); Unity is not available here.
+// Stand-in for TextMeshPro's TMP_InputField (text, focus, onEndEdit when focus leaves); Unity is not available here.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -7,28 +7,15 @@ namespace TMPro
 {
     public class TMP_InputField : Selectable, IPointerClickHandler
     {
-        public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }
 
         private string _text = string.Empty;
-        private OnChangeEvent _onValueChanged = new OnChangeEvent();
         private SubmitEvent _onEndEdit = new SubmitEvent();
 
         public bool isFocused { get; private set; }
-        public OnChangeEvent onValueChanged { get => _onValueChanged; set => _onValueChanged = value; }
         public SubmitEvent onEndEdit { get => _onEndEdit; set => _onEndEdit = value; }
 
-        public string text
-        {
-            get => _text;
-            set
-            {
-                value ??= string.Empty;
-                if (value == _text) return;
-                _text = value;
-                _onValueChanged.Invoke(_text);
-            }
-        }
+        public string text { get => _text; set => _text = value ?? string.Empty; }
 
         // Focused while selected; typing goes here until focus leaves.
         public void ActivateInputField()

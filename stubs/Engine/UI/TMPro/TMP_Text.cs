@@ -17,9 +17,6 @@ namespace TMPro
             set => _text = value ?? string.Empty;
         }
 
-        public void SetText(string sourceText) => text = sourceText;
-        public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
-
         public TMP_FontAsset font
         {
             get => _font;
@@ -87,8 +84,6 @@ namespace TMPro
         public float preferredWidth => Preferred(_text, 0f).x;
         public float preferredHeight => Preferred(_text, rectTransform != null ? rectTransform.rect.width : 0f).y;
 
-        public Vector2 GetPreferredValues() => new Vector2(preferredWidth, preferredHeight);
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(_text, width, height);
         public Vector2 GetPreferredValues(string text) => Preferred(text, 0f);
         public Vector2 GetPreferredValues(string text, float width, float height) => Preferred(text, width);
 

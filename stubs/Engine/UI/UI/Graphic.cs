@@ -7,14 +7,10 @@ namespace UnityEngine.UI
     public abstract class Graphic : UIBehaviour
     {
         private Color _color = Color.white;
-        private Material _material;
 
         public virtual Color color { get => _color; set => _color = value; }
         public virtual bool raycastTarget { get; set; } = true;
-        public virtual Material material { get => _material; set => _material = value; }
-        public virtual Texture mainTexture => null;
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
 
         // Nothing is drawn; the layout pass runs every frame anyway.
         public virtual void SetAllDirty() { }
@@ -30,13 +26,11 @@ namespace UnityEngine.UI
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public override Texture mainTexture => sprite != null ? sprite.texture : null;
     }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
         public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public override Texture mainTexture => texture;
     }
 }

@@ -84,7 +84,4 @@ namespace UnityEngine.UI
     {
         public Vector4 padding { get; set; }
     }
-
-    [RequireComponent(typeof(RectTransform))]
-    public class Mask : UIBehaviour { }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.Scrollbar (value, size, steps with onValueChanged; drag moves the handle); Unity is not available here.
+// Stand-in for UnityEngine.UI.Scrollbar (value, size with onValueChanged; drag moves the handle); Unity is not available here.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -10,7 +10,6 @@ namespace UnityEngine.UI
         public class ScrollEvent : UnityEvent<float> { }
 
         private float _value, _size = 0.2f;
-        private int _steps;
         private RectTransform _handleRect;
         private ScrollEvent _onValueChanged = new ScrollEvent();
 
@@ -18,13 +17,8 @@ namespace UnityEngine.UI
         public Direction direction { get; set; }
         public ScrollEvent onValueChanged { get => _onValueChanged; set => _onValueChanged = value; }
         public float size { get => _size; set { _size = Mathf.Clamp01(value); UpdateVisuals(); } }
-        public int numberOfSteps { get => _steps; set { _steps = value; Set(_value); UpdateVisuals(); } }
 
-        public float value
-        {
-            get => _steps > 1 ? Mathf.Round(_value * (_steps - 1)) / (_steps - 1) : _value;
-            set => Set(value);
-        }
+        public float value { get => _value; set => Set(value); }
 
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 

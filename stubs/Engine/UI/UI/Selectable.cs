@@ -40,7 +40,6 @@ namespace UnityEngine.UI
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public SpriteState spriteState { get; set; }
         public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
 
         public bool interactable
         {
@@ -84,12 +83,6 @@ namespace UnityEngine.UI
         private void Evaluate(bool instant) => DoStateTransition(currentSelectionState, instant);
 
         protected virtual void DoStateTransition(SelectionState state, bool instant) { }
-
-        public virtual void Select()
-        {
-            var es = EventSystem.current;
-            if (es != null && !es.alreadySelecting) es.SetSelectedGameObject(gameObject);
-        }
 
         public virtual void OnPointerEnter(PointerEventData eventData) { _pointerInside = true; Evaluate(false); }
         public virtual void OnPointerExit(PointerEventData eventData) { _pointerInside = false; Evaluate(false); }

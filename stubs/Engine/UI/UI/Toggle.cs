@@ -6,7 +6,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Toggle : Selectable, IPointerClickHandler
     {
         public class ToggleEvent : UnityEvent<bool> { }
 
@@ -14,7 +14,6 @@ namespace UnityEngine.UI
         private ToggleGroup _group;
         private ToggleEvent _onValueChanged = new ToggleEvent();
 
-        public Graphic graphic { get; set; }
         public ToggleEvent onValueChanged { get => _onValueChanged; set => _onValueChanged = value; }
 
         public ToggleGroup group
@@ -56,8 +55,6 @@ namespace UnityEngine.UI
             if (eventData.button != PointerEventData.InputButton.Left) return;
             InternalToggle();
         }
-
-        public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
     }
 
     public class ToggleGroup : UIBehaviour
