@@ -410,7 +410,7 @@ namespace MelsaNex.UiKit.Custom
 
             // The label reflects the current mode. UpdateFullscreenButton keeps it in sync on
             // later toggles.
-            _fullscreenButton = _titleButtons.Button(_fullscreen ? "Window" : "Full screen", HandleDoubleClick);
+            _fullscreenButton = _titleButtons.Button(UiTexts.Get(_fullscreen ? "window" : "fullscreen"), HandleDoubleClick);
             UpdateFullscreenButton();
             return this;
         }
@@ -899,7 +899,7 @@ namespace MelsaNex.UiKit.Custom
                 return;
             }
 
-            _fullscreenButton.Text(_fullscreen ? "Window" : "Full screen");
+            _fullscreenButton.Text(UiTexts.Get(_fullscreen ? "window" : "fullscreen"));
         }
 
         /// <summary>
