@@ -191,7 +191,7 @@ internal sealed class DemoController
                 });
                 // Looks the button up by the id just registered, to check that Get finds it within
                 // the same registration callback.
-                if (ui.Native.TopBar.Get("uikit.demo.interactable") == null)
+                if (ui.Native.TopBar.Get("uikit.demo.order") == null)
                 {
                     UiLog.Warn("demo: TopBar.Get did not return the ordered button");
                 }

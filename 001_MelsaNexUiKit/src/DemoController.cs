@@ -198,7 +198,7 @@ internal sealed class DemoController
                 });
                 // Checks that the ordered button can be looked up by its Id right after it was
                 // added.
-                if (ui.Native.TopBar.Get("uikit.demo.interactable") == null)
+                if (ui.Native.TopBar.Get("uikit.demo.order") == null)
                 {
                     UiLog.Warn("demo: TopBar.Get did not return the ordered button");
                 }

@@ -121,6 +121,8 @@ internal sealed class LayerCanvases : IDisposable
         _behind = behind;
         _game = game;
         _above = above;
+        // A dialog opened before the layers existed keeps the new overlay hidden.
+        if (_dialogOpen) _above.enabled = false;
         _initialized = true;
         var mode = hud != null ? hud.renderMode.ToString() : "no HUD";
         var hudName = hud != null ? "'" + hud.name + "'" : "none";

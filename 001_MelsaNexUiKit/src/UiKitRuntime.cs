@@ -207,6 +207,8 @@ internal sealed class UiKitRuntime {
     }
     if (!_uiReadyCandidate) {
       _uiReadyCandidate = true;
+      // The confirming probe; a first success on a queued probe has no other probe after it.
+      RequestReadyProbe();
       return;
     }
     MarkUiReady();

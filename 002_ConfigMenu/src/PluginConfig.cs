@@ -80,10 +80,10 @@ internal sealed class PluginConfig
 
         try
         {
-            var configRoot = Path.GetFullPath(BepInEx.Paths.ConfigPath);
+            var configRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(BepInEx.Paths.ConfigPath)) + Path.DirectorySeparatorChar;
             var full = Path.GetFullPath(fullPath);
-            // The check is a plain prefix match, so a sibling folder whose name starts with the
-            // config folder's name also passes.
+            // The root ends in a separator, so a sibling folder whose name starts with the config
+            // folder's name does not pass.
             if (full.StartsWith(configRoot, StringComparison.OrdinalIgnoreCase))
             {
                 var relative = full.Substring(configRoot.Length)

@@ -42,6 +42,10 @@ public class NativeScreenTests
         Assert.Equal("", CellText("Header"));
         Assert.Equal("vAda", CellText("Rows/Row 1"));
         Assert.Equal("vDag", CellText("Rows/Row 4"));
+        // One island's value shows at once in its cell.
+        column.SetValue(IslandOf("Ada"), "new");
+        Assert.Equal("new", CellText("Rows/Row 1"));
+        column.SetValue(IslandOf("Ada"), "vAda");
         // Beside the game's columns: after Buildings, in the place of the collapsed trail, in line with the header.
         var buildings = (RectTransform)Find(Board + "Rows/Row 1/Stats/Buildings");
         var cell = (RectTransform)Find(Board + "Rows/Row 1/Stats/DM Scoreboard t.col");

@@ -1,5 +1,8 @@
 using System;
+using System.Linq;
 using MelsaNex.UiKit.Native;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace MelsaNex.Tests;
@@ -99,6 +102,28 @@ public class SettingsTests
         Assert.DoesNotContain("Twice", screen);
         Assert.DoesNotContain("Broken block", screen);
         Assert.Contains("DM Settings Info  \"added late\"", screen);
+    }
+
+    [Fact]
+    public void LobbyBlockGetsOnlyTheBoxFitAndGivesItBack()
+    {
+        using var run = new GameRun();
+        var scope = UiKit.UiKit.CreateScope("test.lobby");
+        scope.Native.Settings.AddBlock(new SettingsBlockSpec
+        {
+            Id = "t.lobby", Page = SettingsPage.Lobby, Title = "Lobby block",
+            Build = block => { for (var i = 0; i < 12; i++) block.AddToggle("Lobby row " + i, true, null); },
+        });
+        run.Run("open settings", "click Lobby", "frames 3");
+        var mask = UnityEngine.Object.FindObjectsOfType<RectMask2D>(true).First(m => m.transform.parent.parent.name == "Lobby");
+        var close = GameObject.Find("Close Button").transform;
+        // The clip is padded 2 at the top and bottom, with no room made for Close and no Close shift.
+        Assert.Equal(new Vector4(0, 2, 0, 2), mask.padding);
+        Assert.Null(close.Find("DM Shifted"));
+
+        scope.Dispose();
+        run.Run("frames 2");
+        Assert.Equal(Vector4.zero, mask.padding);
     }
 
     [Fact]

@@ -56,12 +56,27 @@ public class StartTests
         using var run = new GameRun();
         Unload("MelsaNex.ConfigMenu", "MelsaNex.UiKit");
         run.Run("frames 1");
-        // A fresh runtime in the menu: its first probe sees the top bar.
+        // A fresh runtime in the menu, loaded while the top bar is hidden: the queued probe is the
+        // first to see it, and one more probe confirms it.
+        var bar = GameObject.Find("Main Menu/Top Right/Top Right Buttons");
+        bar.SetActive(false);
         var uikit = new MelsaNex.UiKit.Plugin();
         uikit.Load();
         var configMenu = new ConfigMenu.Plugin();
         configMenu.Load();
+        bar.SetActive(true);
         var ready = Count(run.Log, "game UI is ready");
+        run.Run("frames 2");
+        Assert.Equal(ready + 1, Count(run.Log, "game UI is ready"));
+
+        // Unloaded and loaded again in the menu, a scene change before the second probe starts the count again.
+        configMenu.Unload();
+        uikit.Unload();
+        uikit = new MelsaNex.UiKit.Plugin();
+        uikit.Load();
+        configMenu = new ConfigMenu.Plugin();
+        configMenu.Load();
+        ready = Count(run.Log, "game UI is ready");
 
         SceneManager.LoadScene("match");
         Assert.Equal(ready, Count(run.Log, "game UI is ready"));

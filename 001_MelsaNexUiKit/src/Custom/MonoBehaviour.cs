@@ -224,10 +224,13 @@ namespace MelsaNex.UiKit.Custom
                 // Same rule as creation: a NaN min becomes 0 and a max that is not above min
                 // becomes min + 1.
                 min = UiGuard.Finite(min, 0f); max = UiGuard.Finite(max, min + 1f);
-                _slider.minValue = min; _slider.maxValue = max > min ? max : min + 1f;
+                max = max > min ? max : min + 1f;
                 // Narrowing the range can move the value; it is clamped silently, so the change
-                // handler does not see it.
-                _slider.SetValueWithoutNotify(Mathf.Clamp(_slider.value, _slider.minValue, _slider.maxValue));
+                // handler does not see it. A bound set below the value would re-clamp it with
+                // notification, so the range is widened first and narrowed after the clamp.
+                _slider.minValue = Mathf.Min(min, _slider.minValue); _slider.maxValue = Mathf.Max(max, _slider.maxValue);
+                _slider.SetValueWithoutNotify(Mathf.Clamp(_slider.value, min, max));
+                _slider.minValue = min; _slider.maxValue = max;
                 UpdateLabel();
             });
             return this;

@@ -162,10 +162,12 @@ internal static class PointerTracker
         _dispatchDepth++;
         try
         {
-            for (int i = Entries.Count - 1; i >= 0; i--)
+            // A copy is scanned, so a handler that removes entries cannot shift the scan.
+            var snapshot = Entries.ToArray();
+            for (int i = snapshot.Length - 1; i >= 0; i--)
             {
-                var e = Entries[i];
-                if (e.Owner == null) { Entries.RemoveAt(i); continue; }
+                var e = snapshot[i];
+                if (e.Owner == null || !Entries.Contains(e)) { Entries.Remove(e); continue; }
                 if (e.Move == null) continue;
                 bool hovered;
                 try { hovered = e.Hover != null && e.Hover(position); }

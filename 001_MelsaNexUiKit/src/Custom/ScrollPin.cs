@@ -490,16 +490,17 @@ internal static class PointerTracker
     /// </summary>
     static void MoveAt(UnityEngine.Vector2 position)
     {
-        // Live scan from the end so stale entries can be removed in place.
+        // Scan a copy from the end, so a handler that removes entries cannot shift the scan.
         _dispatchDepth++;
         try
         {
-            for(var i=Entries.Count-1;i>=0;i--)
+            var snapshot=Entries.ToArray();
+            for(var i=snapshot.Length-1;i>=0;i--)
             {
-                var entry=Entries[i];
-                // Owner uses Unity's null check, so a destroyed owner drops its entry here.
-                // Removing at i is safe while scanning downwards.
-                if(entry.Owner==null) { Entries.RemoveAt(i); continue; }
+                var entry=snapshot[i];
+                // Owner uses Unity's null check, so a destroyed owner drops its entry here. An
+                // entry a handler has removed is skipped.
+                if(entry.Owner==null||!Entries.Contains(entry)) { Entries.Remove(entry); continue; }
                 if(entry.Move is null) continue;
                 // Hover is read defensively so a stale wrapper cannot escape
                 // into the engine input delegate.

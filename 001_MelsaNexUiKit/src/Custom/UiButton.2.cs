@@ -58,9 +58,9 @@ public sealed class UiButton : UiElement
                 }
                 else
                 {
-                    // "?" text glyph for a requested icon button whose sprite is
-                    // unresolvable.
-                    native = SkinPolicy.TryNative("button", () => NativeButton.CreateLabel(runtime.Templates, parent.Root, "DM IconButton", "?", 16f, onClick, tooltip));
+                    // The label, or a "?" text glyph when there is none, for a requested icon
+                    // button whose sprite is unresolvable.
+                    native = SkinPolicy.TryNative("button", () => NativeButton.CreateLabel(runtime.Templates, parent.Root, "DM IconButton", string.IsNullOrEmpty(text) ? "?" : text, 16f, onClick, tooltip));
                 }
                 if (native != null)
                 {
@@ -237,8 +237,8 @@ public sealed class UiButton : UiElement
                     if (TmpTextSafety.TryPreferredValues(label, text ?? string.Empty, 0f, 0f, out var pv)) pw = pv.x;
                     // The width is the measured text plus 24, with a floor of 32. For example, a
                     // measured 40 gives 64, and empty text gives 32, the same as a fixed-size
-                    // button.
-                    float wide = Mathf.Max(32f, pw + 24f);
+                    // button. An icon moves the label's left edge from 8 to 36, so it adds 28.
+                    float wide = Mathf.Max(32f, pw + 24f + (icon != null ? 28f : 0f));
                     layout.minWidth = layout.preferredWidth = wide;
                     layout.flexibleWidth = 0f;
                 }

@@ -67,7 +67,7 @@ public sealed class UiButton : UiElement
                 else
                 {
                     native = SkinPolicy.TryNative("button", () => NativeButton.CreateLabel(
-                        runtime.Templates, parent.Root, "DM IconButton", "?", 16f, onClick));
+                        runtime.Templates, parent.Root, "DM IconButton", string.IsNullOrEmpty(text) ? "?" : text, 16f, onClick));
                 }
 
                 if (native != null)
@@ -251,7 +251,7 @@ public sealed class UiButton : UiElement
                     }
                    float width = Mathf.Max(
                         32f,
-                        textWidth + 24f);
+                        textWidth + 24f + (icon != null ? 28f : 0f));
                     le.minWidth = le.preferredWidth = width;
                     le.flexibleWidth = 0f;
                 }

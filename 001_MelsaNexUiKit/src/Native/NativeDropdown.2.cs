@@ -59,6 +59,8 @@ namespace MelsaNex.UiKit.Native
             go.SetActive(true);
             NativeDropdown control = new NativeDropdown { Rt = stockRect, Dropdown = dropdown, Height = height };
             control.SetOptions(options, index);
+            // The listener is there without a handler too, so Index follows the user's pick.
+            control.SetChanged(null);
             return control;
         }
 
@@ -69,11 +71,6 @@ namespace MelsaNex.UiKit.Native
             // The previous wrapper is removed first, so repeated calls never leave two listeners
             // firing.
             if (_unity != null) Dropdown.onValueChanged.RemoveListener(_unity);
-            if (changed == null)
-            {
-                _unity = null;
-                return;
-            }
             Action<int> handler = OnValueChanged;
             _unity = Il2CppDelegates.ToUnityActionInt(handler);
             if (_unity == null) return;

@@ -66,6 +66,8 @@ internal sealed class NativeDropdown
             Height = h
         };
         native.SetOptions(options, index);
+        // The listener is there without a handler too, so Index follows the user's pick.
+        native.SetChanged(null);
         return native;
     }
 
@@ -77,7 +79,6 @@ internal sealed class NativeDropdown
         // The earlier listener is removed first, so repeated SetChanged calls never stack
         // handlers.
         if (_unity != null) Dropdown.onValueChanged.RemoveListener(_unity);
-        if (changed == null) { _unity = null; return; }
 
         // a throwing game handler must be contained: an escaped managed
         // exception from an IL2CPP listener invocation crashes the engine

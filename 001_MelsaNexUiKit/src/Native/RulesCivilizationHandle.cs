@@ -221,8 +221,9 @@ public sealed class RulesCivilizationHandle : NativeHandle
                     dropdown.values = shortened;
                 }
                 // The selection resets to 0 when it pointed at the removed entry or would now be
-                // out of range.
+                // out of range. A selection after the removed entry moves down with its entry.
                 if (tmp.options.Count == 0) tmp.SetValueWithoutNotify(0);
+                else if (removeIndex >= 0 && tmp.value > removeIndex) tmp.SetValueWithoutNotify(tmp.value - 1);
                 else if (tmp.value == removeIndex || tmp.value >= tmp.options.Count) tmp.SetValueWithoutNotify(0);
                 tmp.RefreshShownValue();
             }, OwnerId);

@@ -298,7 +298,7 @@ public sealed class ScoreboardColumnHandle : NativeHandle
         {
             if (cell.Row == null) continue;
             int rowKey;
-            try { rowKey = cell.Row.GetInstanceID(); } catch { continue; }
+            try { rowKey = cell.Row.island.GetInstanceID(); } catch { continue; }
             if (rowKey == key) ApplyCellText(cell);
         }
     }

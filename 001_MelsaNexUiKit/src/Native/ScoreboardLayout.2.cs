@@ -36,7 +36,7 @@ internal static class ScoreboardLayout
         try
         {
             if (Trails.TryGetValue(trail, out var state)) { state.Count++; return true; }
-            var rect = trail.TryCast<RectTransform>();
+            var rect = trail.transform.TryCast<RectTransform>();
             if (rect == null) return false;
             var layout = trail.GetComponent<LayoutElement>();
             // Remember whether the LayoutElement was ours so Restore can destroy it again instead

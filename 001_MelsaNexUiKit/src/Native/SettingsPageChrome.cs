@@ -97,10 +97,12 @@ internal static class SettingsPageChrome
         }
 
         // repeated rebuild-only passes also lengthen measured rows; Remapping's arrow crossed Close that way
-        SettingsCloseShift.Update(visible, true);
-        SettingsViewport.Update(visible, true);
+        // A Lobby page gets only the box fit, as in Apply; its Close shift is taken off.
+        var lobby = SettingsPages.IsLobby(visible);
+        SettingsCloseShift.Update(visible, !lobby);
+        if (!lobby) SettingsViewport.Update(visible, true);
         SettingsHeaderAlign.Apply(visible);
-        if (SettingsPages.IsLobby(visible)) FitLobbyScroll(FindScroll(visible));
+        if (lobby) FitLobbyScroll(FindScroll(visible));
     }
 
     public static void OnScreenHidden()

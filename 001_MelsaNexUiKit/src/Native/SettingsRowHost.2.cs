@@ -483,7 +483,7 @@ internal sealed class SettingsRowHost
     float width = content != null ? content.rect.width : 0f;
     // A rect of 1 or less means layout has not run yet, so the column width is used as a fallback;
     // the result is never below 80.
-    if (width <= 1f) width = ColumnWidth - _contentLeft;
+    if (width <= 1f) width = ColumnWidth;
     return Mathf.Max(80f, width - _contentLeft);
   }
 
