@@ -361,8 +361,9 @@ internal sealed class UiKitRuntime
         {
             // The first probe that sees a usable game UI only arms the candidate flag; readiness
             // needs a second consecutive successful probe, so a UI seen for one frame during a
-            // scene swap does not fire the ready callbacks.
+            // scene swap does not fire the ready callbacks. The second probe is asked for here.
             _uiReadyCandidate = true;
+            RequestReadyProbe();
             return;
         }
         MarkUiReady();

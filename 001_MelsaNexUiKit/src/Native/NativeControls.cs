@@ -135,9 +135,13 @@ internal sealed class NativeSlider
     public void SetRange(float min, float max)
     {
         if (Slider == null) return;
+        max = max > min ? max : min + 1f;
+        // Widened first, so no bound clamps the value with the callback before the silent clamp.
+        Slider.minValue = Mathf.Min(min, Slider.minValue);
+        Slider.maxValue = Mathf.Max(max, Slider.maxValue);
+        Slider.SetValueWithoutNotify(Mathf.Clamp(Slider.value, min, max));
         Slider.minValue = min;
-        Slider.maxValue = max > min ? max : min + 1f;
-        Slider.SetValueWithoutNotify(Mathf.Clamp(Slider.value, Slider.minValue, Slider.maxValue));
+        Slider.maxValue = max;
         UpdateLabel();
     }
 

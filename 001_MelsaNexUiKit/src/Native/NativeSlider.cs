@@ -176,11 +176,15 @@ internal sealed class NativeSlider
         public void SetRange(float min, float max)
         {
             if (Slider == null) return;
-            Slider.minValue = min;
             // Same one-unit rule as in Create.
-            Slider.maxValue = max > min ? max : min + 1f;
-            // The current value is pulled into the new range without firing the callback.
-            Slider.SetValueWithoutNotify(Mathf.Clamp(Slider.value, Slider.minValue, Slider.maxValue));
+            max = max > min ? max : min + 1f;
+            // The current value is pulled into the new range without firing the callback: a bound
+            // set past the value would clamp it with the callback, so the range is widened first.
+            Slider.minValue = Mathf.Min(min, Slider.minValue);
+            Slider.maxValue = Mathf.Max(max, Slider.maxValue);
+            Slider.SetValueWithoutNotify(Mathf.Clamp(Slider.value, min, max));
+            Slider.minValue = min;
+            Slider.maxValue = max;
             FitValueColumn();
             UpdateLabel();
         }
