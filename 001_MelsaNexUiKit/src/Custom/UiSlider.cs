@@ -233,14 +233,8 @@ namespace MelsaNex.UiKit.Custom
                 // Same normalization as Create; a max at or below min becomes min + 1.
                 min = UiGuard.Finite(min, 0f);
                 max = UiGuard.Finite(max, min + 1f);
-                max = max > min ? max : min + 1f;
-                // Setting a bound re-clamps the value with notification, so the range is first
-                // widened, the value moved silently, and only then narrowed.
-                _slider.minValue = Mathf.Min(min, _slider.minValue);
-                _slider.maxValue = Mathf.Max(max, _slider.maxValue);
-                _slider.SetValueWithoutNotify(Mathf.Clamp(_slider.value, min, max));
-                _slider.minValue = min;
-                _slider.maxValue = max;
+                // Re-clamping can move the value without calling onChanged.
+                NativeSlider.SetRangeSilently(_slider, min, max > min ? max : min + 1f);
                 UpdateLabel();
             });
             return this;

@@ -177,16 +177,21 @@ internal sealed class NativeSlider
         {
             if (Slider == null) return;
             // Same one-unit rule as in Create.
-            max = max > min ? max : min + 1f;
-            // The current value is pulled into the new range without firing the callback: a bound
-            // set past the value would clamp it with the callback, so the range is widened first.
-            Slider.minValue = Mathf.Min(min, Slider.minValue);
-            Slider.maxValue = Mathf.Max(max, Slider.maxValue);
-            Slider.SetValueWithoutNotify(Mathf.Clamp(Slider.value, min, max));
-            Slider.minValue = min;
-            Slider.maxValue = max;
+            SetRangeSilently(Slider, min, max > min ? max : min + 1f);
             FitValueColumn();
             UpdateLabel();
+        }
+
+        /// <summary>Sets the range and pulls the current value into it without firing the callback.
+        /// A bound set past the value would clamp it with the callback, so the range is widened
+        /// first and narrowed after the silent clamp.</summary>
+        internal static void SetRangeSilently(Slider slider, float min, float max)
+        {
+            slider.minValue = Mathf.Min(min, slider.minValue);
+            slider.maxValue = Mathf.Max(max, slider.maxValue);
+            slider.SetValueWithoutNotify(Mathf.Clamp(slider.value, min, max));
+            slider.minValue = min;
+            slider.maxValue = max;
         }
 
         /// <summary>
