@@ -1,65 +1,97 @@
 using System;
 using System.Collections.Generic;
-using DiceKingdoms.Interface;
-using DiceKingdoms.Meta;
-using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppInterop.Runtime.Injection;
-using TMPro;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
+using UnityEngine.Events;
+using Il2CppInterop.Runtime;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
-namespace MelsaNex.UiKit.Native;
+namespace MelsaNex.UiKit.Native {
+  /// <summary>Attached to the GameObject that owns pinned delegates. When that object
+  /// is destroyed, the pins it owns are released, even if the owner was never
+  /// disposed explicitly.</summary>
+  internal sealed class DelegateLifetime : MonoBehaviour {
+    public DelegateLifetime(IntPtr ptr) : base(ptr) { }
 
-internal static class Il2CppDelegates
-{
     /// <summary>
-    /// Keeps managed references alive so converted delegates are not collected while their owner
-    /// lives. Destroyed owners compare equal to null.
+    /// Runs on the owner's destruction, so pins are released even when the handle was never
+    /// disposed.
     /// </summary>
-    private static readonly List<(UnityEngine.Object Owner, object Value)> Alive = new();
+    void OnDestroy() {
+      try { Il2CppDelegates.RemoveOwner(gameObject); }
+      catch (Exception e) { UiLog.Once("delegates:lifetime", "delegate lifetime cleanup failed: " + e.Message); }
+    }
+  }
 
-    public static void Hold(UnityEngine.Object owner, object keep)
-    {
-        if (owner == null || keep == null) return;
-        Alive.Add((owner, keep));
-        // Only GameObject owners get a DelegateLifetime, and at most one each.
-        if (owner is GameObject gameObject)
-        {
-            try { if (gameObject.GetComponent<DelegateLifetime>() == null) gameObject.AddComponent<DelegateLifetime>(); }
-            catch (Exception ex) { UiLog.Once("delegates:lifetime-add", "could not attach delegate lifetime cleanup: " + ex.Message); }
+  internal static class Il2CppDelegates {
+    /// <summary>
+    /// Strong references that keep converted delegates alive while the game side holds them.
+    /// Entries are matched to owners by reference or by native pointer.
+    /// </summary>
+    static readonly List<(UnityEngine.Object owner, object keep)> Alive
+      = new List<(UnityEngine.Object, object)>();
+
+    public static void Hold(UnityEngine.Object owner, object keep) {
+      if (owner == null || keep == null) return;
+      // Pins whose owner is not a GameObject get no lifetime component. They are dropped only by
+      // Sweep, RemoveOwner or Clear.
+      Alive.Add((owner, keep));
+      // Tie this pin's lifetime to its owner's GameObject so it is released when
+      // that object is destroyed.
+      if (owner is GameObject go) {
+        try {
+          // Only one lifetime component is added per GameObject, however many pins it owns.
+          if (go.GetComponent<DelegateLifetime>() == null) go.AddComponent<DelegateLifetime>();
+        } catch (Exception e) {
+          UiLog.Once("delegates:lifetime-add", "could not attach delegate lifetime cleanup: " + e.Message);
         }
+      }
     }
 
-    public static void Sweep()
-    {
-        if (Alive.Count > 0) Alive.RemoveAll(entry => entry.Item1 == null);
+    /// <summary>Pins a managed delegate together with its converted form as one entry.</summary>
+    public static void Hold(UnityEngine.Object owner, object keep, object keepToo) =>
+      Hold(owner, new[] { keep, keepToo });
+
+    /// <summary>Forget entries whose owner native went away (native destroyed).</summary>
+    public static void Sweep() {
+      // The owner == null check uses Unity's overloaded equality, which is true once the native
+      // object is destroyed.
+      if (Alive.Count > 0) Alive.RemoveAll(entry => entry.owner == null);
     }
 
-    public static void RemoveOwner(GameObject owner)
-    {
-        if (owner == null) { Sweep(); return; }
-        // Matches by native pointer, so any wrapper of the same object counts. The owner is not
-        // yet null during OnDestroy.
-        var pointer = owner.Pointer;
-        Alive.RemoveAll(entry => entry.Item1 == null || entry.Item1.Pointer == pointer);
+    /// <summary>Release every pin owned by a destroyed owner GameObject, including
+    /// entries whose managed UnityEngine wrapper is already gone.</summary>
+    public static void RemoveOwner(GameObject owner) {
+      if (owner == null) { Sweep(); return; }
+      // The pointer is captured before the removal, so every entry that refers to the same native
+      // object is removed, including those held through a different wrapper instance.
+      var pointer = owner.Pointer;
+      Alive.RemoveAll(entry => entry.owner == null || entry.owner.Pointer == pointer);
     }
 
     public static void Clear() => Alive.Clear();
 
     /// <summary>
-    /// A null delegate converts to null.
+    /// A null action maps to a null delegate, so optional callbacks pass straight through. The
+    /// result is not pinned; callers must Hold it.
     /// </summary>
-    public static global::Il2CppSystem.Action ToIl2CppAction(Action action) => action == null
-        ? null : DelegateSupport.ConvertDelegate<global::Il2CppSystem.Action>(action);
-    public static global::Il2CppSystem.Action<bool> ToIl2CppActionBool(Action<bool> action) => action == null
-        ? null : DelegateSupport.ConvertDelegate<global::Il2CppSystem.Action<bool>>(action);
-    public static global::UnityEngine.Events.UnityAction ToUnityAction(Action action) => action == null
-        ? null : DelegateSupport.ConvertDelegate<global::UnityEngine.Events.UnityAction>(action);
-    public static global::UnityEngine.Events.UnityAction<int> ToUnityActionInt(Action<int> action) => action == null
-        ? null : DelegateSupport.ConvertDelegate<global::UnityEngine.Events.UnityAction<int>>(action);
-    public static global::UnityEngine.Events.UnityAction<float> ToUnityActionFloat(Action<float> action) => action == null
-        ? null : DelegateSupport.ConvertDelegate<global::UnityEngine.Events.UnityAction<float>>(action);
+    public static Il2CppSystem.Action ToIl2CppAction(Action action) {
+      return action != null ? DelegateSupport.ConvertDelegate<Il2CppSystem.Action>(action) : null;
+    }
+
+    public static UnityEngine.Events.UnityAction ToUnityAction(Action action) {
+      return action != null ? DelegateSupport.ConvertDelegate<UnityEngine.Events.UnityAction>(action) : null;
+    }
+
+    public static UnityEngine.Events.UnityAction<int> ToUnityActionInt(Action<int> action) {
+      return action != null ? DelegateSupport.ConvertDelegate<UnityEngine.Events.UnityAction<int>>(action) : null;
+    }
+
+    public static UnityEngine.Events.UnityAction<float> ToUnityActionFloat(Action<float> action) {
+      return action != null ? DelegateSupport.ConvertDelegate<UnityEngine.Events.UnityAction<float>>(action) : null;
+    }
+
+    public static Il2CppSystem.Action<bool> ToIl2CppActionBool(Action<bool> action) {
+      return action != null ? DelegateSupport.ConvertDelegate<Il2CppSystem.Action<bool>>(action) : null;
+    }
+  }
 }
