@@ -43,14 +43,14 @@ internal static class ConfigCatalog
                     var name = string.IsNullOrWhiteSpace(info.Metadata?.Name) ? guid : info.Metadata.Name;
                     var version = info.Metadata?.Version?.ToString() ?? string.Empty;
 
-                    var entry = new PluginConfig(guid, name, version, config);
-                    entry.BuildSections();
+                    var pluginConfig = new PluginConfig(guid, name, version, config);
+                    pluginConfig.BuildSections();
                     // A file with a nonzero count can still produce no sections, so this second
                     // emptiness check is needed.
-                    if (entry.EntryCount == 0)
+                    if (pluginConfig.EntryCount == 0)
                         continue;
 
-                    catalog.Add(entry);
+                    catalog.Add(pluginConfig);
                 }
                 catch (Exception inner)
                 {

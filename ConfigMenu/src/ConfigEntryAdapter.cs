@@ -279,8 +279,7 @@ internal sealed class ConfigEntryAdapter
                 return false;
             }
 
-            var boxed = Coerce(value, Entry.SettingType);
-            Entry.BoxedValue = boxed;
+            Entry.BoxedValue = Coerce(value, Entry.SettingType);
             // BepInEx already saves on set when SaveOnConfigSet is on; saving only when it is off
             // avoids a second write.
             if (!Entry.ConfigFile.SaveOnConfigSet)

@@ -373,9 +373,9 @@ internal sealed class ConfigWindow : IDisposable
         // that are about to be removed.
         Unsubscribe();
         _selectedGuid = guid;
-        foreach (var entry in _pluginButtons)
+        foreach (var pair in _pluginButtons)
         {
-            entry.Value.Selected(entry.Key == guid);
+            pair.Value.Selected(pair.Key == guid);
         }
 
         Subscribe();
