@@ -176,11 +176,11 @@ internal sealed class LayerCanvases : IDisposable
 
         canvas.renderMode = RenderMode.ScreenSpaceCamera;
         canvas.worldCamera = hud.worldCamera;
-        float camera = hud.planeDistance > 0.01f ? hud.planeDistance : 100f;
+        float distance = hud.planeDistance > 0.01f ? hud.planeDistance : 100f;
         float near = hud.worldCamera != null ? hud.worldCamera.nearClipPlane + 0.01f : 0.01f;
         canvas.planeDistance = layer == Layer.BehindGame
-            ? camera + 10f
-            : Layer.Game == layer ? camera : Mathf.Max(near, camera - 10f);
+            ? distance + 10f
+            : layer == Layer.Game ? distance : Mathf.Max(near, distance - 10f);
     }
 
     private static void ApplySortingLayer(Canvas canvas, Canvas hud)

@@ -19,9 +19,9 @@ internal static class UiFactory
 
     private static Il2CppReferenceArray<Il2CppSystem.Type> BuildRectTypes()
     {
-        var t = new Il2CppReferenceArray<Il2CppSystem.Type>(1);
-        t[0] = Il2CppType.Of<RectTransform>();
-        return t;
+        var types = new Il2CppReferenceArray<Il2CppSystem.Type>(1);
+        types[0] = Il2CppType.Of<RectTransform>();
+        return types;
     }
 
     public static RectTransform NewRect(string name, Transform parent)

@@ -34,8 +34,7 @@ internal sealed class PointerReceiver : MonoBehaviour
         Area = area;
         if (_trigger == null)
         {
-            var existing = gameObject.GetComponent<EventTrigger>();
-            var trigger = existing ?? gameObject.AddComponent<EventTrigger>();
+            var trigger = gameObject.GetComponent<EventTrigger>() ?? gameObject.AddComponent<EventTrigger>();
             _trigger = trigger;
             // Any existing trigger entries are wiped, so only the handlers below drive this
             // object.
@@ -107,7 +106,7 @@ internal sealed class PointerReceiver : MonoBehaviour
         return canvas.scaleFactor;
     }
 
-    private void Raise(int kind, PointerEventData? data, int button)
+    private void Raise(UiPointerKind kind, PointerEventData? data, int button)
     {
         var handler = PointerRegistry.Pointer(this);
         if (handler == null || Area == null || data == null)
@@ -131,7 +130,7 @@ internal sealed class PointerReceiver : MonoBehaviour
         var delta = data.delta / ScaleFor(Area);
         try
         {
-            handler(new UiPointerEvent((UiPointerKind)kind, button, normalized, localAdjusted, delta));
+            handler(new UiPointerEvent(kind, button, normalized, localAdjusted, delta));
         }
         catch (Exception exception)
         {
@@ -145,50 +144,50 @@ internal sealed class PointerReceiver : MonoBehaviour
         // Clearing the last point on enter and exit makes the first move after re-entry report a
         // zero delta.
         _hasLastLocal = false;
-        Raise((int)UiPointerKind.Enter, data?.TryCast<PointerEventData>(), -1);
+        Raise(UiPointerKind.Enter, data?.TryCast<PointerEventData>(), -1);
     }
 
     private void OnExit(BaseEventData data)
     {
         _hover = false;
         _hasLastLocal = false;
-        Raise((int)UiPointerKind.Exit, data?.TryCast<PointerEventData>(), -1);
+        Raise(UiPointerKind.Exit, data?.TryCast<PointerEventData>(), -1);
     }
 
     private void OnDown(BaseEventData data)
     {
         var pointer = data?.TryCast<PointerEventData>();
-        Raise((int)UiPointerKind.Down, pointer, pointer != null ? (int)pointer.button : -1);
+        Raise(UiPointerKind.Down, pointer, pointer != null ? (int)pointer.button : -1);
     }
 
     private void OnUp(BaseEventData data)
     {
         var pointer = data?.TryCast<PointerEventData>();
-        Raise((int)UiPointerKind.Up, pointer, pointer != null ? (int)pointer.button : -1);
+        Raise(UiPointerKind.Up, pointer, pointer != null ? (int)pointer.button : -1);
     }
 
     private void OnClick(BaseEventData data)
     {
         var pointer = data?.TryCast<PointerEventData>();
-        Raise((int)UiPointerKind.Click, pointer, pointer != null ? (int)pointer.button : -1);
+        Raise(UiPointerKind.Click, pointer, pointer != null ? (int)pointer.button : -1);
     }
 
     private void OnBeginDrag(BaseEventData data)
     {
         var pointer = data?.TryCast<PointerEventData>();
-        Raise((int)UiPointerKind.Drag, pointer, pointer != null ? (int)pointer.button : -1);
+        Raise(UiPointerKind.Drag, pointer, pointer != null ? (int)pointer.button : -1);
     }
 
     private void OnDrag(BaseEventData data)
     {
         var pointer = data?.TryCast<PointerEventData>();
-        Raise((int)UiPointerKind.Drag, pointer, pointer != null ? (int)pointer.button : -1);
+        Raise(UiPointerKind.Drag, pointer, pointer != null ? (int)pointer.button : -1);
     }
 
     private void OnEndDrag(BaseEventData data)
     {
         var pointer = data?.TryCast<PointerEventData>();
-        Raise((int)UiPointerKind.Up, pointer, pointer != null ? (int)pointer.button : -1);
+        Raise(UiPointerKind.Up, pointer, pointer != null ? (int)pointer.button : -1);
     }
 
     private bool OnWheel(float notches)

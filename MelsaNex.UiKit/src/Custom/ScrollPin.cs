@@ -26,10 +26,10 @@ internal sealed class ScrollPin : MonoBehaviour
         _scroll=scroll;
         // Record the user's position whenever it changes by hand; our own
         // restore comes back with _applying set and is ignored.
-        var h=DelegateSupport.ConvertDelegate<UnityAction<Vector2>>(new System.Action<Vector2>(OnScroll));
-        if(h==null) return;
-        _handler=h;
-        scroll.onValueChanged.AddListener(h);
+        var handler=DelegateSupport.ConvertDelegate<UnityAction<Vector2>>(new System.Action<Vector2>(OnScroll));
+        if(handler==null) return;
+        _handler=handler;
+        scroll.onValueChanged.AddListener(handler);
     }
 
     void OnScroll(Vector2 v)
@@ -166,12 +166,12 @@ internal sealed class WindowDragHandler : MonoBehaviour
 {
     RectTransform? _root;
     bool _dragging;
-    bool _canDrag;
+    bool _pressCanDrag;
     Canvas? _canvas;
     EventTrigger? _trigger;
     // Part of the window height that must stay inside the parent.
     float _minVisible=8f;
-    bool _canDragNow=true;
+    bool _dragEnabled=true;
     // Live delegates: dropping them while the EventTrigger still holds entries
     // lets the engine invoke a collected delegate.
     readonly System.Collections.Generic.List<UnityAction<BaseEventData>> _keep=new();
@@ -182,7 +182,7 @@ internal sealed class WindowDragHandler : MonoBehaviour
     {
         _root=root;
         _minVisible=minVisible;
-        _canDragNow=true;
+        _dragEnabled=true;
         _canvas=GetComponentInParent<Canvas>();
         if(_canvas!=null) _canvas=_canvas.rootCanvas;
         // The EventTrigger is wired only on the first Bind. Later calls update only root, margin,
@@ -202,10 +202,10 @@ internal sealed class WindowDragHandler : MonoBehaviour
 
     public void SetCanDrag(bool canDrag)
     {
-        _canDragNow=canDrag;
+        _dragEnabled=canDrag;
         // Turning dragging off also cancels a drag in progress. Turning it on does not resume one
         // until the next press.
-        if(!canDrag){_dragging=false;_canDrag=false;}
+        if(!canDrag){_dragging=false;_pressCanDrag=false;}
     }
 
     /// <summary>A press that lands on a control (button, toggle, field,
@@ -227,13 +227,13 @@ internal sealed class WindowDragHandler : MonoBehaviour
         WindowDragRegistry.BringToFront(this);
         // The press decides whether the following drag may move the window. Any non-left press
         // leaves the previous decision in place.
-        _canDrag=!IsInteractive(ev.pointerCurrentRaycast.gameObject);
+        _pressCanDrag=!IsInteractive(ev.pointerCurrentRaycast.gameObject);
     }
 
     void OnBeginDrag(BaseEventData data)
     {
         var ev=data?.TryCast<PointerEventData>();
-        _dragging=_canDrag&&ev!=null&&ev.button==PointerEventData.InputButton.Left;
+        _dragging=_pressCanDrag&&ev!=null&&ev.button==PointerEventData.InputButton.Left;
     }
 
     // Position follows the pointer with a clamp so the window cannot be
@@ -242,7 +242,7 @@ internal sealed class WindowDragHandler : MonoBehaviour
     {
         var ev=data?.TryCast<PointerEventData>();
         if(!_dragging||_root==null||ev==null) return;
-        if(!_canDragNow) return;
+        if(!_dragEnabled) return;
         // Screen pixels are canvas units x the scale factor: dividing restores
         // the anchored position, or the move is too slow on the upscaled HUD.
         var scale=_canvas!=null&&_canvas.scaleFactor>0.0001f?_canvas.scaleFactor:1f;
@@ -273,7 +273,7 @@ internal sealed class WindowDragHandler : MonoBehaviour
     void OnDisable()
     {
         _dragging=false;
-        _canDrag=false;
+        _pressCanDrag=false;
     }
 
     // Keep the window horizontally inside the parent and at least

@@ -110,12 +110,12 @@ public sealed class UiButton : UiElement
         var le = UiFactory.Layout(root);
         if (le != null)
         {
-            le.minHeight = le.preferredHeight = 31.75f; le.flexibleHeight = 0f;
+            le.minHeight = le.preferredHeight = NativeButton.SlicedFit; le.flexibleHeight = 0f;
             if (fixedSize)
             {
-                le.minWidth = le.preferredWidth = 31.75f; le.flexibleWidth = 0f;
-                native.SetSize(31.75f, 31.75f);
-                native.FitIcon(31.75f);
+                le.minWidth = le.preferredWidth = NativeButton.SlicedFit; le.flexibleWidth = 0f;
+                native.SetSize(NativeButton.SlicedFit, NativeButton.SlicedFit);
+                native.FitIcon(NativeButton.SlicedFit);
             }
             else if (parent.TextSizedButtons)
             {
@@ -129,7 +129,7 @@ public sealed class UiButton : UiElement
                 float width = Mathf.Max(64f, Mathf.Ceil(textWidth) + 28f);
                 le.minWidth = le.preferredWidth = width;
                 le.flexibleWidth = 0f;
-                native.SetSize(width, 31.75f);
+                native.SetSize(width, NativeButton.SlicedFit);
             }
             else
             {

@@ -90,7 +90,7 @@ namespace MelsaNex.UiKit.Custom
                 return 1f;
             }
 
-            return (float)texture.width / (float)texture.height;
+            return (float)texture.width / texture.height;
         }
 
         /// <summary>The shown texture. May be null.</summary>

@@ -37,10 +37,10 @@ namespace MelsaNex.UiKit.Custom
             RectTransform root = UiFactory.NewRect("DM ScrollView", parent.Root);
             try
             {
-                LayoutElement item = UiFactory.Layout(root);
+                LayoutElement layout = UiFactory.Layout(root);
                 // Without a LayoutElement the region cannot take part in the parent's layout, so
                 // it is dropped.
-                if (item == null)
+                if (layout == null)
                 {
                     UiFactory.Destroy(root.gameObject);
                     return null;
@@ -48,9 +48,9 @@ namespace MelsaNex.UiKit.Custom
 
                 // Flexible on both axes, so the region fills the space left over. The minimum of
                 // 60 keeps it usable when space is short.
-                item.minHeight = 60f;
-                item.flexibleWidth = 1f;
-                item.flexibleHeight = 1f;
+                layout.minHeight = 60f;
+                layout.flexibleWidth = 1f;
+                layout.flexibleHeight = 1f;
 
                 // A transparent graphic, so pointer drags anywhere on the region reach the
                 // ScrollRect.

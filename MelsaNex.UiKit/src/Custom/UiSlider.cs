@@ -68,30 +68,30 @@ namespace MelsaNex.UiKit.Custom
                         {
                             var extra = UiFactory.AddText(rt, "DM Value", string.Empty, 14f,
                                 TextAlignmentOptions.Right, parent.Theme, false);
-                            var l = UiFactory.Layout(extra.rectTransform);
-                            if (l != null)
+                            var valueLayout = UiFactory.Layout(extra.rectTransform);
+                            if (valueLayout != null)
                             {
-                                l.minWidth = l.preferredWidth = 44f;
-                                l.minHeight = l.preferredHeight = 24f;
-                                l.flexibleWidth = 0f; l.flexibleHeight = 0f;
+                                valueLayout.minWidth = valueLayout.preferredWidth = 44f;
+                                valueLayout.minHeight = valueLayout.preferredHeight = 24f;
+                                valueLayout.flexibleWidth = 0f; valueLayout.flexibleHeight = 0f;
                             }
                             native.ValueText = extra;
                         }
-                        var rowL = UiFactory.Layout(rt);
-                        if (rowL != null)
+                        var rowLayout = UiFactory.Layout(rt);
+                        if (rowLayout != null)
                         {
-                            rowL.minWidth = 160f;
+                            rowLayout.minWidth = 160f;
                             // Row height follows the native template instead of the managed 32.
-                            rowL.preferredHeight = rowL.minHeight = native.Height;
-                            rowL.flexibleWidth = 1f; rowL.flexibleHeight = 0f;
+                            rowLayout.preferredHeight = rowLayout.minHeight = native.Height;
+                            rowLayout.flexibleWidth = 1f; rowLayout.flexibleHeight = 0f;
                         }
-                        var w = new UiSlider(rt, native.Slider, native.ValueText, onChanged);
+                        var widget = new UiSlider(rt, native.Slider, native.ValueText, onChanged);
                         // Fills the readout before the relay is bound, so the initial value shows
                         // without firing onChanged.
-                        w.UpdateLabel();
+                        widget.UpdateLabel();
                         var relay = rt.gameObject.AddComponent<SliderRelay>();
-                        SliderRelayRegistry.Bind(relay, native.Slider, w.HandleValue);
-                        return w;
+                        SliderRelayRegistry.Bind(relay, native.Slider, widget.HandleValue);
+                        return widget;
                     }
                 }
                 catch (Exception ex)
@@ -244,19 +244,19 @@ namespace MelsaNex.UiKit.Custom
         public UiSlider Format(string format)
         {
             if (!IsAlive) return this;
-            var value = string.IsNullOrWhiteSpace(format) ? "0.##" : format;
+            var candidate = string.IsNullOrWhiteSpace(format) ? "0.##" : format;
             try
             {
                 // Formats a probe value so an invalid format string throws here rather than on
                 // every label update.
-                0f.ToString(value, CultureInfo.InvariantCulture);
-                _format = value;
+                0f.ToString(candidate, CultureInfo.InvariantCulture);
+                _format = candidate;
             }
             catch
             {
                 // Null, blank or invalid formats all fall back to "0.##", which shows 3.14159 as
                 // "3.14" and 2 as "2".
-                UiLog.Once("slider:format", $"invalid slider number format '{value}'; using 0.##");
+                UiLog.Once("slider:format", $"invalid slider number format '{candidate}'; using 0.##");
                 _format = "0.##";
             }
             UpdateLabel();

@@ -172,7 +172,7 @@ namespace MelsaNex.UiKit.Custom
                 else
                 {
                     var layout = Layout;
-                    if (layout != null) { var h = MeasureLineHeight(_text); layout.minHeight = layout.preferredHeight = h; }
+                    if (layout != null) { layout.minHeight = layout.preferredHeight = MeasureLineHeight(_text); }
                 }
             });
             return this;

@@ -25,15 +25,15 @@ namespace MelsaNex.UiKit.Custom
         internal static string Get(string key)
         {
             // Unknown keys are returned unchanged as their own display text.
-            if (!Words.TryGetValue(key, out var text)) return key;
+            if (!Words.TryGetValue(key, out var translations)) return key;
             var language = Language();
             var dash = language.IndexOf('-');
             // Tries the full locale code, then the part before the first dash ("de-AT" -> "de",
             // "zh-Hans" -> "zh"), then English.
-            if (text.TryGetValue(language, out var value) ||
-                (dash > 0 && text.TryGetValue(language.Substring(0, dash), out value)))
+            if (translations.TryGetValue(language, out var value) ||
+                (dash > 0 && translations.TryGetValue(language.Substring(0, dash), out value)))
                 return value;
-            return text["en"];
+            return translations["en"];
         }
 
         static string Language()

@@ -180,12 +180,12 @@ public sealed class UiToggle : UiElement
     private static RectTransform CreateRow(UiContainer parent)
     {
         var rt = UiFactory.NewRect("DM Toggle", parent.Root);
-        var h = rt.gameObject.AddComponent<HorizontalLayoutGroup>();
-        h.spacing = 8f; h.padding = new RectOffset(0, 0, 0, 0);
-        h.childAlignment = TextAnchor.MiddleLeft;
+        var group = rt.gameObject.AddComponent<HorizontalLayoutGroup>();
+        group.spacing = 8f; group.padding = new RectOffset(0, 0, 0, 0);
+        group.childAlignment = TextAnchor.MiddleLeft;
         // The children are sized only by their own LayoutElements, because force-expand is off.
-        h.childControlWidth = true; h.childControlHeight = true;
-        h.childForceExpandWidth = false; h.childForceExpandHeight = false;
+        group.childControlWidth = true; group.childControlHeight = true;
+        group.childForceExpandWidth = false; group.childForceExpandHeight = false;
         var le = UiFactory.Layout(rt);
         // The row is 32 high, which fits the 28-pixel native box and the 24-pixel managed box.
         if (le != null) { le.minHeight = le.preferredHeight = 32f; le.flexibleWidth = 1; le.flexibleHeight = 0; }
@@ -218,7 +218,7 @@ public sealed class UiToggle : UiElement
     {
         if (!IsAlive) return this;
         if (_native != null) UiGuard.Run("toggle.interactable", () => _native.SetInteractable(on));
-        else if (_button != null) UiGuard.Run("toggle.interactable", () => _button!.interactable = on);
+        else if (_button != null) UiGuard.Run("toggle.interactable", () => _button.interactable = on);
         return this;
     }
 
@@ -249,6 +249,6 @@ public sealed class UiToggle : UiElement
         // The native control wins over the managed check image. A toggle only ever has one of
         // them.
         if (_native != null) _native.SetSilently(_value);
-        else if (_check != null) _check!.enabled = _value;
+        else if (_check != null) _check.enabled = _value;
     }
 }

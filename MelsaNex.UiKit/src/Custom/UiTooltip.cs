@@ -14,7 +14,7 @@ public static class UiTooltip
         if (element.Root == null) return element;
         // A failure inside NativeTooltip is reported by the guard. The element is still returned
         // for chaining.
-        UiGuard.Run("element.tooltip", () => NativeTooltip.Set(element.Root!.gameObject, text));
+        UiGuard.Run("element.tooltip", () => NativeTooltip.Set(element.Root.gameObject, text));
         return element;
     }
 }

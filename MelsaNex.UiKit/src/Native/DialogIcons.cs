@@ -67,7 +67,7 @@ internal static class DialogIcons
     private static Texture2D DrawWarning()
     {
         var pixels = new Color32[Size * Size];
-        float[] fill = { Rim.r, Rim.g, Rim.b };
+        float[] rimColor = { Rim.r, Rim.g, Rim.b };
         float[] top = { Top.r, Top.g, Top.b };
         float[] bottom = { Bottom.r, Bottom.g, Bottom.b };
         float[] mark = { Mark.r, Mark.g, Mark.b };
@@ -100,11 +100,11 @@ internal static class DialogIcons
                 for (var i = 0; i < 3; i++)
                 {
                     var face = bottom[i] + (top[i] - bottom[i]) * vertical;
-                    var rim = fill[i] + (face - fill[i]) * fillCover;
+                    var rim = rimColor[i] + (face - rimColor[i]) * fillCover;
                     source[i] = rim + (mark[i] - rim) * markCover;
                 }
                 // Alpha is the outer edge coverage alone. Colour blends rim to face to mark.
-                pixels[y * Size + x] = new Color32(B(source[0]), B(source[1]), B(source[2]), B(strokeCover));
+                pixels[y * Size + x] = new Color32(ToByte(source[0]), ToByte(source[1]), ToByte(source[2]), ToByte(strokeCover));
             }
         }
         var texture = new Texture2D(Size, Size, TextureFormat.RGBA32, true)
@@ -126,7 +126,7 @@ internal static class DialogIcons
     /// <summary>
     /// Rounds to the nearest byte, e.g. 0.5 gives 128.
     /// </summary>
-    private static byte B(float v) => (byte)(Clamp01(v) * 255 + .5f);
+    private static byte ToByte(float v) => (byte)(Clamp01(v) * 255 + .5f);
 
     /// <summary>
     /// Signed distance to an equilateral triangle centred on the origin with side 2r. It is

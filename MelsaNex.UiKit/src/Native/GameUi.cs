@@ -31,27 +31,27 @@ internal static class GameUi
     /// </summary>
     public static SettingSetsInterface FindSettings()
     {
-        SettingSetsInterface staged = null;
+        SettingSetsInterface inactive = null;
         var all = UnityEngine.Object.FindObjectsOfType<SettingSetsInterface>(true);
         for (var i = 0; i < all.Count; i++)
         {
             var candidate = all[i];
             if (candidate == null || Staging.IsOurs(candidate.transform)) continue;
             if (candidate.gameObject.activeInHierarchy) return candidate;
-            staged ??= candidate;
+            inactive ??= candidate;
         }
-        return staged;
+        return inactive;
     }
 
     public static Transform FindActiveBar()
     {
         // Only root canvases are searched, and the first active bar wins.
-        var roots = UnityEngine.Object.FindObjectsOfType<Canvas>(true);
-        for (var i = 0; i < roots.Count; i++)
+        var canvases = UnityEngine.Object.FindObjectsOfType<Canvas>(true);
+        for (var i = 0; i < canvases.Count; i++)
         {
-            var root = roots[i];
-            if (root == null || !root.isRootCanvas) continue;
-            var bar = FindBar(root.transform);
+            var canvas = canvases[i];
+            if (canvas == null || !canvas.isRootCanvas) continue;
+            var bar = FindBar(canvas.transform);
             if (bar != null && bar.gameObject.activeInHierarchy) return bar;
         }
 
@@ -60,16 +60,16 @@ internal static class GameUi
 
     public static Rules FindRules()
     {
-        Rules staged = null;
+        Rules inactive = null;
         var all = UnityEngine.Object.FindObjectsOfType<Rules>(true);
         for (var i = 0; i < all.Count; i++)
         {
             var candidate = all[i];
             if (candidate == null || Staging.IsOurs(candidate.transform)) continue;
             if (candidate.gameObject.activeInHierarchy) return candidate;
-            staged ??= candidate;
+            inactive ??= candidate;
         }
-        return staged;
+        return inactive;
     }
 
     public static List<ScoreboardRow> FindScoreboardRows()

@@ -34,7 +34,7 @@ internal sealed class NativeButton
     private bool _clickWired;
     private Vector2 _iconBox = new(24f, 24f);
     private float _iconScale = 1f;
-    private float _iconFill = 0.82f;
+    private float _iconFill = IconFill;
     private static BaseButton? _liveDonor;
     private float _designSize;
     private BaseButton.State _state = BaseButton.State.Enabled;
@@ -468,8 +468,8 @@ internal sealed class NativeButton
     private static Image? FindIconImageIn(GameObject? root)
     {
         if (root == null) return null;
-        Transform? top = root.transform.Find("Top/Icon");
-        Image? explicitIcon = top != null ? top.GetComponent<Image>() : null;
+        Transform? iconTransform = root.transform.Find("Top/Icon");
+        Image? explicitIcon = iconTransform != null ? iconTransform.GetComponent<Image>() : null;
         if (explicitIcon != null) return explicitIcon;
 
         Image? fallback = null;

@@ -38,8 +38,8 @@ internal sealed class NativeDropdown
         go.name = "DM Dropdown";
         NativeButton.StripForeign(go);
 
-        DiceKingdoms.Interface.Dropdown fresh = go.GetComponent<DiceKingdoms.Interface.Dropdown>();
-        if (fresh != null) Object.DestroyImmediate(fresh);
+        DiceKingdoms.Interface.Dropdown gameDropdown = go.GetComponent<DiceKingdoms.Interface.Dropdown>();
+        if (gameDropdown != null) Object.DestroyImmediate(gameDropdown);
 
         NativeButton.RepairBaseButtons(go);
 
@@ -50,11 +50,11 @@ internal sealed class NativeDropdown
         dd.onValueChanged = new TMP_Dropdown.DropdownEvent();
 
         RectTransform rt = go.GetComponent<RectTransform>();
-        float h = rt != null ? rt.rect.height : 0f;
-        if (h <= 1f && rt != null) h = rt.sizeDelta.y;
+        float height = rt != null ? rt.rect.height : 0f;
+        if (height <= 1f && rt != null) height = rt.sizeDelta.y;
         // Height is the rect height, else sizeDelta.y, else 32, then clamped to 28..44. For
         // example, 50 becomes 44, 0 becomes 32 and 20 becomes 28.
-        h = Mathf.Clamp(h > 1f ? h : 32f, 28f, 44f);
+        height = Mathf.Clamp(height > 1f ? height : 32f, 28f, 44f);
 
         go.transform.SetParent(parent, false);
         go.SetActive(true);
@@ -63,7 +63,7 @@ internal sealed class NativeDropdown
         {
             Rt = rt,
             Dropdown = dd,
-            Height = h
+            Height = height
         };
         native.SetOptions(options, index);
         // The listener is there without a handler too, so Index follows the user's pick.
@@ -82,11 +82,11 @@ internal sealed class NativeDropdown
 
         // a throwing game handler must be contained: an escaped managed
         // exception from an IL2CPP listener invocation crashes the engine
-        System.Action<int> mine = OnValueChanged;
-        _unity = Il2CppDelegates.ToUnityActionInt(mine);
+        System.Action<int> managed = OnValueChanged;
+        _unity = Il2CppDelegates.ToUnityActionInt(managed);
         if (_unity == null) return;
         Dropdown.onValueChanged.AddListener(_unity);
-        Il2CppDelegates.Hold(Dropdown.gameObject, mine, _unity);
+        Il2CppDelegates.Hold(Dropdown.gameObject, managed, _unity);
     }
 
     public void SetOptions(IEnumerable<string> options, int index)

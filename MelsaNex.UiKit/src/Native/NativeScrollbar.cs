@@ -29,19 +29,18 @@ internal static class NativeScrollbar
 
             RectTransform rt = go.GetComponent<RectTransform>();
             if (rt == null) { Object.Destroy(go); return null; }
-            RectTransform r = rt;
             // Width is the rect width if above 1, else 10, clamped to 8..24. For example, 30
             // becomes 24 and 0 becomes 10.
-            float width = Mathf.Clamp(r.rect.width > 1f ? r.rect.width : 10f, 8f, 24f);
+            float width = Mathf.Clamp(rt.rect.width > 1f ? rt.rect.width : 10f, 8f, 24f);
 
             go.transform.SetParent(parent, false);
             // Pinned to the parent's right edge and stretched to full height, because a
             // sizeDelta.y of 0 means the height equals the parent's.
-            r.anchorMin = new Vector2(1f, 0f);
-            r.anchorMax = new Vector2(1f, 1f);
-            r.pivot = new Vector2(1f, 1f);
-            r.sizeDelta = new Vector2(width, 0f);
-            r.anchoredPosition = Vector2.zero;
+            rt.anchorMin = new Vector2(1f, 0f);
+            rt.anchorMax = new Vector2(1f, 1f);
+            rt.pivot = new Vector2(1f, 1f);
+            rt.sizeDelta = new Vector2(width, 0f);
+            rt.anchoredPosition = Vector2.zero;
             go.SetActive(true);
 
             return scrollbar;

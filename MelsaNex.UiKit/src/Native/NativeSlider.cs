@@ -105,7 +105,7 @@ internal sealed class NativeSlider
 
             // _handleLeft is kept so FitValueColumn can add it back whenever it moves the track's
             // left edge.
-            NativeSlider s = new()
+            NativeSlider native = new()
             {
                 Rt = rt,
                 Slider = found,
@@ -113,9 +113,9 @@ internal sealed class NativeSlider
                 Height = height,
                 _handleLeft = overLeft
             };
-            s.UpdateLabel();
-            s.FitValueColumn();
-            return s;
+            native.UpdateLabel();
+            native.FitValueColumn();
+            return native;
         }
 
         /// <summary>
@@ -224,15 +224,14 @@ internal sealed class NativeSlider
             catch { width = ValueWidth; }
 
             // The column holds the widest label, and the track starts after it.
-            RectTransform va = label.rectTransform;
-            va.sizeDelta = new Vector2(width, va.sizeDelta.y);
+            RectTransform labelRect = label.rectTransform;
+            labelRect.sizeDelta = new Vector2(width, labelRect.sizeDelta.y);
 
-            RectTransform? os = slider.GetComponent<RectTransform>();
-            if (os == null) return;
-            Vector2 om = os.offsetMin;
+            RectTransform? track = slider.GetComponent<RectTransform>();
+            if (track == null) return;
             // Only the left edge moves. The right inset set by LayoutParts, which holds the
             // handle's right overhang, is kept.
-            os.offsetMin = new Vector2(width + ValueGap + _handleLeft, om.y);
+            track.offsetMin = new Vector2(width + ValueGap + _handleLeft, track.offsetMin.y);
         }
 
         /// <summary>
@@ -295,28 +294,28 @@ internal sealed class NativeSlider
         {
             if (label != null)
             {
-                RectTransform lt = label.rectTransform;
-                lt.anchorMin = lt.anchorMax = new Vector2(0f, 0.5f);
-                lt.pivot = new Vector2(0f, 0.5f);
-                lt.anchoredPosition = Vector2.zero;
-                lt.sizeDelta = new Vector2(ValueWidth, 32f);
+                RectTransform labelRect = label.rectTransform;
+                labelRect.anchorMin = labelRect.anchorMax = new Vector2(0f, 0.5f);
+                labelRect.pivot = new Vector2(0f, 0.5f);
+                labelRect.anchoredPosition = Vector2.zero;
+                labelRect.sizeDelta = new Vector2(ValueWidth, 32f);
                 label.alignment = TextAlignmentOptions.Left;
             }
 
-            RectTransform? os = slider != null ? slider.GetComponent<RectTransform>() : null;
-            if (os == null) return;
-            float height = os.rect.height;
-            if (height <= 1f) height = os.sizeDelta.y;
+            RectTransform? track = slider != null ? slider.GetComponent<RectTransform>() : null;
+            if (track == null) return;
+            float height = track.rect.height;
+            if (height <= 1f) height = track.sizeDelta.y;
             // An unknown track height falls back to 20, then it is clamped to 16..32.
             height = Mathf.Clamp(height > 1f ? height : 20f, 16f, 32f);
-            os.anchorMin = new Vector2(0f, 0.5f);
-            os.anchorMax = new Vector2(1f, 0.5f);
-            os.pivot = new Vector2(0.5f, 0.5f);
+            track.anchorMin = new Vector2(0f, 0.5f);
+            track.anchorMax = new Vector2(1f, 0.5f);
+            track.pivot = new Vector2(0.5f, 0.5f);
             // Without a value label the track fills the strip.
             float leftInset = label != null ? ValueWidth + ValueGap : 0f;
-            os.offsetMin = new Vector2(leftInset + handleLeft, -height * 0.5f);
+            track.offsetMin = new Vector2(leftInset + handleLeft, -height * 0.5f);
             // The right inset keeps the handle inside the strip at the maximum end.
-            os.offsetMax = new Vector2(-handleRight, height * 0.5f);
+            track.offsetMax = new Vector2(-handleRight, height * 0.5f);
         }
 
         /// <summary>

@@ -50,8 +50,8 @@ internal sealed class NativeToggle
             clone.SetActive(true);
 
             // The wrapper exists before the delegate, because the delegate targets its OnChange.
-            NativeToggle s = new() { Go = clone, Game = found, _changed = changed };
-            Action<bool> managed = s.OnChange;
+            NativeToggle native = new() { Go = clone, Game = found, _changed = changed };
+            Action<bool> managed = native.OnChange;
             Il2CppSystem.Action<bool> action = Il2CppDelegates.ToIl2CppActionBool(managed);
             if (action == null)
             {
@@ -63,8 +63,8 @@ internal sealed class NativeToggle
             Il2CppDelegates.Hold(clone, managed, action!);
 
             // Set silently, so the changed callback never fires during Create.
-            s.SetSilently(initial);
-            return s;
+            native.SetSilently(initial);
+            return native;
         }
 
         public void SetChanged(Action<bool>? changed) => _changed = changed;

@@ -244,27 +244,27 @@ internal sealed class NativeUiHost
         // Only the screen this host is tracking is forgotten. A hide for some other instance is
         // ignored. A null argument, no tracked screen, or a failed pointer comparison all count as
         // a match.
-        var destroyed = settings == null;
-        if (!destroyed)
+        var matches = settings == null;
+        if (!matches)
         {
             var current = _settingsScreen;
-            if (current == null) destroyed = true;
+            if (current == null) matches = true;
             else
             {
                 try
                 {
                     // The native pointers are compared because two managed wrappers can point at
                     // the same game object.
-                    destroyed = current.Pointer == settings!.Pointer;
+                    matches = current.Pointer == settings!.Pointer;
                 }
                 catch
                 {
-                    destroyed = true;
+                    matches = true;
                 }
             }
         }
 
-        if (!destroyed) return;
+        if (!matches) return;
         _settingsScreen = null;
         SettingsPageChrome.OnScreenHidden();
     }

@@ -292,14 +292,14 @@ public sealed class ScoreboardColumnHandle : NativeHandle
         }
     }
 
-    private void ApplyValue(int key)
+    private void ApplyValue(int islandId)
     {
         foreach (var cell in _cells.Values)
         {
             if (cell.Row == null) continue;
-            int rowKey;
-            try { rowKey = cell.Row.island.GetInstanceID(); } catch { continue; }
-            if (rowKey == key) ApplyCellText(cell);
+            int cellIslandId;
+            try { cellIslandId = cell.Row.island.GetInstanceID(); } catch { continue; }
+            if (cellIslandId == islandId) ApplyCellText(cell);
         }
     }
 

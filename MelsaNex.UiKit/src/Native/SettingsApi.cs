@@ -8,7 +8,7 @@ public sealed class SettingsApi
 {
     private readonly UiScope _scope;
     private readonly NativeUiHost _host;
-    private int _nextId;
+    private int _nextTabId;
     private int _nextBlockId;
     private readonly Dictionary<string, SettingsTabHandle> _tabs = new();
     private readonly Dictionary<string, SettingsBlockHandle> _blocks = new();
@@ -121,7 +121,7 @@ public sealed class SettingsApi
             return null;
         }
         string tabId;
-        if (string.IsNullOrWhiteSpace(id)) { do { tabId = "tab-" + (++_nextId); } while (_tabs.ContainsKey(tabId)); }
+        if (string.IsNullOrWhiteSpace(id)) { do { tabId = "tab-" + (++_nextTabId); } while (_tabs.ContainsKey(tabId)); }
         else tabId = id.Trim();
         if (_tabs.TryGetValue(tabId, out var existing) && !existing.IsDisposed)
         {

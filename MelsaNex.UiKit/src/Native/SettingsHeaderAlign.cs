@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
-using DmGame = DiceKingdoms.Meta;
+using DKMeta = DiceKingdoms.Meta;
 
 namespace MelsaNex.UiKit.Native;
 
@@ -19,7 +19,7 @@ internal static class SettingsHeaderAlign
     /// </summary>
     private static readonly Dictionary<nint, (int id, Vector4 margin)> Original = new();
 
-    public static void Apply(DmGame.SettingSetInterface set)
+    public static void Apply(DKMeta.SettingSetInterface set)
     {
         var holder = set != null ? set.holder : null;
         if (holder == null || !holder.gameObject.activeInHierarchy) return;
@@ -45,7 +45,7 @@ internal static class SettingsHeaderAlign
         {
             var child = holder.GetChild(i);
             if (child == null || !child.gameObject.activeSelf) continue;
-            var entry = child.GetComponent<DmGame.SettingEntryInterface>();
+            var entry = child.GetComponent<DKMeta.SettingEntryInterface>();
             var content = entry != null ? entry.contentHolder : null;
             if (content == null || !content.gameObject.activeInHierarchy) continue;
             var best = float.MaxValue;

@@ -566,9 +566,9 @@ internal static class SettingsCloseShift
             if (active && existing == null)
             {
                 rt.anchoredPosition += new Vector2(-barWidth, 0);
-                var left = UiFactory.NewRect(Marker, rt);
-                left.anchorMin = left.anchorMax = new Vector2(0.5f, 0.5f);
-                left.sizeDelta = new Vector2(barWidth, 0);
+                var marker = UiFactory.NewRect(Marker, rt);
+                marker.anchorMin = marker.anchorMax = new Vector2(0.5f, 0.5f);
+                marker.sizeDelta = new Vector2(barWidth, 0);
             }
             else if (!active && existing != null)
             {

@@ -19,7 +19,6 @@ internal sealed class SettingsRowHost
     private const float LabelInputGap = 40f;
     private const float RowSpacing = 6f;
     private const float InfoRightMargin = 14f;
-    private const float ScrollbarReserve = 24f;
     private const float RowRightInset = 52f;
     private const float StepButtonWidth = 32f;
     private const float StepValueWidth = 64f;
@@ -148,7 +147,7 @@ internal sealed class SettingsRowHost
             // The copy is made under the staging root and moved to Holder only after stripping,
             // renaming and setting text. Passing false to SetParent keeps its local layout values.
             go = UnityEngine.Object.Instantiate(HeaderPrefab.gameObject, Staging.Root);
-            go.name = "DM Settings Header";
+            go.name = SettingsHeaderAlign.HeaderName;
             NativeButton.StripForeign(go);
             // DestroyImmediate removes the template's Label components, inactive ones included,
             // before the text is set, rather than at the end of the frame.
@@ -274,7 +273,7 @@ internal sealed class SettingsRowHost
             UiLog.OnceError("settings:no-button", "native button template is unavailable");
             throw new InvalidOperationException("native button template is unavailable");
         }
-        button.SetSize(110f, 31.75f);
+        button.SetSize(110f, NativeButton.SlicedFit);
         AlignControlLeft(button.Rt);
         button.SetInteractable(row.Enabled);
         view.Button = button;
@@ -310,8 +309,8 @@ internal sealed class SettingsRowHost
             }
             // The width grows 14 per character plus 24, at least 80, and is capped by the even
             // share. Example: "Reset" gives 14*5 + 24 = 94.
-            var natural = UnityEngine.Mathf.Max(80f, InfoRightMargin * text.Length + ScrollbarReserve);
-            native.SetSize(UnityEngine.Mathf.Min(natural, evenWidth), 31.75f);
+            var natural = UnityEngine.Mathf.Max(80f, 14f * text.Length + 24f);
+            native.SetSize(UnityEngine.Mathf.Min(natural, evenWidth), NativeButton.SlicedFit);
             native.SetInteractable(row.Enabled);
             view.Buttons.Add(native);
         }
@@ -349,10 +348,10 @@ internal sealed class SettingsRowHost
         // new value.
         minus = SkinPolicy.TryNative("settings stepper", () => NativeButton.CreateLabel(
             _runtime.Templates, controlRow, "DM Settings Minus", "-",
-            DescriptionHeightMinimum, () => Step(row, -1)));
+            20f, () => Step(row, -1)));
         plus = SkinPolicy.TryNative("settings stepper", () => NativeButton.CreateLabel(
             _runtime.Templates, controlRow, "DM Settings Plus", "+",
-            DescriptionHeightMinimum, () => Step(row, +1)));
+            20f, () => Step(row, +1)));
         var value = row.ReadText();
         text = UiFactory.AddText(controlRow, "DM Settings Value", value, 16f,
             TextAlignmentOptions.Center, _runtime.Theme);
@@ -361,13 +360,13 @@ internal sealed class SettingsRowHost
             UiLog.OnceError("settings:no-stepper", "native stepper controls are unavailable");
             throw new InvalidOperationException("native stepper controls are unavailable");
         }
-        minus.SetSize(StepButtonWidth, 31.75f);
+        minus.SetSize(StepButtonWidth, NativeButton.SlicedFit);
         Place(minus.Rt, _contentLeft);
         view.Buttons.Add(minus);
         // With a left offset of 0, minus spans 0–32, the value spans 38–102, and plus starts at 32
         // + 64 + 12 = 108.
         Place(text.rectTransform, _contentLeft + StepButtonWidth + RowSpacing, StepValueWidth);
-        plus.SetSize(StepButtonWidth, 31.75f);
+        plus.SetSize(StepButtonWidth, NativeButton.SlicedFit);
         Place(plus.Rt, _contentLeft + StepButtonWidth + StepValueWidth + RowSpacing * 2);
         view.Buttons.Add(plus);
         view.Text = text;
@@ -620,14 +619,14 @@ internal sealed class SettingsRowView
     /// </summary>
     public void Destroy()
     {
-        Escape();
+        ReleaseControls();
         if (Go == null) return;
         try { UnityEngine.Object.Destroy(Go); }
         catch (Exception e) { UiLog.Error("settings row cleanup failed: " + e.Message); }
         Go = null;
     }
 
-    private void Escape()
+    private void ReleaseControls()
     {
         Toggle = null; Slider = null; Dropdown = null; Button = null; Key = null; Text = null;
         AutoHeight = null;

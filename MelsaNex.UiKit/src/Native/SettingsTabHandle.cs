@@ -293,21 +293,21 @@ public sealed class SettingsTabHandle : NativeHandle
                 return;
             }
 
-            var rows = new SettingsRowHost(_scope, holder, entryPrefab, headerPrefab, 0f);
-            var view = new SettingsTabView(settings, tabArea, titleGo, pageGo, pageRect, rows, tabTitle);
+            var rowHost = new SettingsRowHost(_scope, holder, entryPrefab, headerPrefab, 0f);
+            var view = new SettingsTabView(settings, tabArea, titleGo, pageGo, pageRect, rowHost, tabTitle);
             // The tab is appended to the TabArea before _view is set. From then on, a failure goes
             // through DetachCore, which removes the tab again.
             AppendTab(tabArea, tabTitle, pageRect);
             _view = view;
             // Building the rows as a batch is closed in finally, so a row that throws cannot leave
             // the host mid-batch.
-            rows.BeginBatch();
+            rowHost.BeginBatch();
             try
             {
                 foreach (var row in _rows)
                     BuildRow(row);
             }
-            finally { rows.EndBatch(); }
+            finally { rowHost.EndBatch(); }
             MarkAttached("settings");
         }
         catch
@@ -332,7 +332,7 @@ public sealed class SettingsTabHandle : NativeHandle
         SettingsRowView? rowView;
         // A row that fails to build or attach is reported and skipped, and the remaining rows
         // still build.
-        try { rowView = view.Rows.Build(row); }
+        try { rowView = view.RowHost.Build(row); }
         catch (Exception ex)
         {
             UiGuard.Report("settings.row", ex, _scope.Id);
@@ -340,7 +340,7 @@ public sealed class SettingsTabHandle : NativeHandle
         }
         if (rowView is null)
             return;
-        try { row.Attach(rowView); view.Rows.Add(rowView); }
+        try { row.Attach(rowView); view.RowHost.Add(rowView); }
         catch (Exception ex)
         {
             UiGuard.Report("settings.row.attach", ex, _scope.Id);
@@ -491,11 +491,11 @@ public sealed class SettingsTabHandle : NativeHandle
                     var count = old.Length - 1;
                     var next = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<
                         DiceKingdoms.Interface.TabArea.TabDefinition>(Math.Max(0, count));
-                    var w = 0;
+                    var writeIndex = 0;
                     for (var i = 0; i < old.Length; i++)
                     {
                         if (i == index) continue;
-                        if (w < next.Length) next[w++] = old[i];
+                        if (writeIndex < next.Length) next[writeIndex++] = old[i];
                     }
                     tabArea.tabs = next;
 
@@ -624,7 +624,7 @@ public sealed class SettingsTabHandle : NativeHandle
             GameObject titleGo,
             GameObject pageGo,
             RectTransform pageRect,
-            SettingsRowHost rows,
+            SettingsRowHost rowHost,
             DiceKingdoms.Interface.TabAreaTabTitle title)
         {
             Settings = settings;
@@ -633,19 +633,19 @@ public sealed class SettingsTabHandle : NativeHandle
             _pageGo = pageGo;
             _title = title;
             PageRect = pageRect;
-            Rows = rows;
+            RowHost = rowHost;
         }
 
         public DiceKingdoms.Meta.SettingSetsInterface Settings { get; }
         public RectTransform PageRect { get; }
-        public SettingsRowHost Rows { get; }
+        public SettingsRowHost RowHost { get; }
 
         /// <summary>
         /// Unity's overloaded equality makes destroyed objects compare equal to null, so this turns
         /// false once the settings screen is torn down.
         /// </summary>
         public bool IsAlive => Settings != null && _tabArea != null
-            && _titleGo != null && _pageGo != null && Rows.IsAlive;
+            && _titleGo != null && _pageGo != null && RowHost.IsAlive;
 
         public void Select()
         {
@@ -671,7 +671,7 @@ public sealed class SettingsTabHandle : NativeHandle
 
         public void Dispose()
         {
-            Rows.Dispose();
+            RowHost.Dispose();
             try { RemoveTab(_tabArea, _title, _titleGo, _pageGo); }
             catch (Exception ex) { UiLog.Error("settings tab view cleanup failed: " + ex.Message); }
         }
