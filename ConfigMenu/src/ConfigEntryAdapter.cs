@@ -68,7 +68,6 @@ internal sealed class ConfigEntryAdapter
                 _choiceLabels = _choices.Select(FormatChoice).ToArray();
                 Kind = ConfigValueKind.Choice;
             }
-            // flag enums fall through to ReadOnly: they have no single value index
         }
         else if (NumericTypes.Contains(type) && TryGetRange(acceptable, out var min, out var max))
         {

@@ -74,7 +74,7 @@ internal sealed class ConfigWindow : IDisposable
         _log = log;
     }
 
-    /// <summary>Show or close the window from its title-bar button / hotkey.</summary>
+    /// <summary>Show or close the window from its top-bar button.</summary>
     public void Toggle()
     {
         // Once disposed, toggling is a no-op rather than rebuilding a window nobody will clean up.
@@ -346,16 +346,14 @@ internal sealed class ConfigWindow : IDisposable
 
         foreach (var plugin in _plugins)
         {
-            // Copy into a local so each click lambda holds its own plugin.
-            var model = plugin;
-            var button = list.Button($"{model.Name} ({model.EntryCount})", () => SelectPlugin(model.Guid));
+            var button = list.Button($"{plugin.Name} ({plugin.EntryCount})", () => SelectPlugin(plugin.Guid));
             button?.Height(32);
-            button?.Selected(model.Guid == _selectedGuid);
+            button?.Selected(plugin.Guid == _selectedGuid);
             if (button != null)
             {
                 // A failed button creation just leaves that mod out of the highlight map; the rest
                 // of the list still builds.
-                _pluginButtons[model.Guid] = button;
+                _pluginButtons[plugin.Guid] = button;
             }
         }
     }
