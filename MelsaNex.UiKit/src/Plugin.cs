@@ -27,8 +27,7 @@ public sealed class Plugin : BasePlugin
         var templates = Config.Bind("Widgets", "Templates", "PreferNative",
             "Widget skin policy: PreferNative, ManagedOnly or NativeOnly.");
 
-        TemplatePolicy policy = TemplatePolicy.PreferNative;
-        if (!Enum.TryParse(templates.Value, true, out policy) || !Enum.IsDefined(typeof(TemplatePolicy), policy))
+        if (!Enum.TryParse(templates.Value, true, out TemplatePolicy policy) || !Enum.IsDefined(typeof(TemplatePolicy), policy))
         {
             Log.LogWarning($"unknown Widgets/Templates value '{templates.Value}'; using {TemplatePolicy.PreferNative}");
             policy = TemplatePolicy.PreferNative;

@@ -13,7 +13,7 @@ public sealed class SettingsApi
     private readonly NativeUiHost _host;
     private readonly Dictionary<string, SettingsTabHandle> _tabs = new();
     private readonly Dictionary<string, SettingsBlockHandle> _blocks = new();
-    private int _nextId;
+    private int _nextTabId;
     private int _nextBlockId;
     internal SettingsApi(UiScope scope) { _scope = scope; _host = scope.Runtime.NativeUi; }
 
@@ -106,7 +106,7 @@ public sealed class SettingsApi
     {
         if (!_scope.IsAlive) { UiLog.OnceError("settings:disposed-scope", "cannot add a settings tab to a disposed scope"); return null; }
         string key;
-        if (string.IsNullOrWhiteSpace(id)) do { key = "tab-" + (++_nextId); } while (_tabs.ContainsKey(key));
+        if (string.IsNullOrWhiteSpace(id)) do { key = "tab-" + (++_nextTabId); } while (_tabs.ContainsKey(key));
         else key = id.Trim();
         if (_tabs.TryGetValue(key, out var existing) && !existing.IsDisposed)
         {

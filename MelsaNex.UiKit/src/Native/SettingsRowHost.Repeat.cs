@@ -584,14 +584,14 @@ internal sealed class SettingsRowView
   {
     // References are dropped first so later SetEnabled or Set calls on this view do nothing
     // instead of touching destroyed controls.
-    Escape();
+    ReleaseControls();
     if (Go == null) return;
     try { UnityEngine.Object.Destroy(Go); }
     catch (Exception e) { UiLog.Error("settings row cleanup failed: " + e.Message); }
     Go = null;
   }
 
-  private void Escape()
+  private void ReleaseControls()
   {
     Toggle = null;
     Slider = null;
